@@ -1,0 +1,6 @@
+namespace obviVel.Core.Models.Api;
+
+public class CreditBalanceDto
+{
+    public decimal Balance { get; set; }
+}

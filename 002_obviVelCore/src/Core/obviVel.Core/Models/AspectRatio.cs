@@ -1,0 +1,10 @@
+namespace obviVel.Core.Models;
+
+public enum AspectRatio
+{
+    Square,
+    Wide,
+    Tall,
+    Standard,
+    Portrait,
+}

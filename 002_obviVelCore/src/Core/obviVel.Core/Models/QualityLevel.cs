@@ -1,0 +1,9 @@
+namespace obviVel.Core.Models;
+
+public enum QualityLevel
+{
+    Low,
+    Medium,
+    High,
+    Ultra,
+}

@@ -1,0 +1,10 @@
+namespace obviVel.Core.Models;
+
+public enum QueueItemStatus
+{
+    Pending,
+    Running,
+    Done,
+    Failed,
+    Cancelled,
+}

@@ -1,0 +1,8 @@
+namespace obviVel.Core.Models;
+
+public enum StylePresetKind
+{
+    Category,
+    Scene,
+    Style,
+}

@@ -1,0 +1,7 @@
+namespace obviVel.Core.Models;
+
+public enum UpscaleLevel
+{
+    X2,
+    X4,
+}

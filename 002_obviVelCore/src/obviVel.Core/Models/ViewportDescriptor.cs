@@ -1,0 +1,3 @@
+namespace obviVel.Core.Models;
+
+public sealed record ViewportDescriptor(string Name, ViewportKind Kind);

@@ -1,0 +1,9 @@
+namespace obviVel.Core.Services;
+
+public enum MaskOverlayLayer
+{
+    None,
+    Fill,
+    Halo,
+    Core,
+}

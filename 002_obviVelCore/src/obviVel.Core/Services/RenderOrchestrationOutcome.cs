@@ -1,0 +1,7 @@
+namespace obviVel.Core.Services;
+
+public enum RenderOrchestrationOutcome
+{
+    Completed,
+    RequiresLogin,
+}
