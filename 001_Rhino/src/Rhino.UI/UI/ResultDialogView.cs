@@ -299,17 +299,17 @@ namespace obviVel.Rhino.UI
             _adjustmentPanel = new ResultAdjustmentPanelControl(
                 _viewModel,
                 _imageProcessor,
-                buffersReady: () => _bitmapPipeline.BuffersReady,
-                hasIdPass: () => _bitmapPipeline.IdPassBitmap != null,
-                onFitToScreen: () => _imageViewer?.FitToScreen(),
-                onZoom100: () => _imageViewer?.SetZoom100(),
-                onToggleSketch: () => SetSketchingMode(!_isSketchingMode),
-                onPickColor: PickSketchColor,
-                onClearSketch: () => _imageViewer?.ClearSketch(),
-                onCopyToClipboard: CopyToClipboard,
-                onSave: SaveImage,
-                onSaveAs: SaveAsImage,
-                onToggleEyedropper: ToggleEyedropper);
+                buffersReadyProvider: () => _bitmapPipeline.BuffersReady,
+                hasIdPassBitmap: () => _bitmapPipeline.IdPassBitmap != null,
+                fitToScreen: () => _imageViewer?.FitToScreen(),
+                setZoom100: () => _imageViewer?.SetZoom100(),
+                toggleSketchMode: () => SetSketchingMode(!_isSketchingMode),
+                pickSketchColor: PickSketchColor,
+                clearSketch: () => _imageViewer?.ClearSketch(),
+                copyToClipboard: CopyToClipboard,
+                saveImage: SaveImage,
+                saveAsImage: SaveAsImage,
+                toggleEyedropper: ToggleEyedropper);
 
             _adjustmentPanelHost.Content = _adjustmentPanel;
             InstallAdjustmentUndoShortcut(_adjustmentPanel);
@@ -445,16 +445,16 @@ namespace obviVel.Rhino.UI
         private Control CreateImageViewer()
         {
             _imageViewer = new ResultImageViewerControl(
-                getDisplayBitmap: () => _bitmapPipeline.CurrentDisplayBitmap,
-                getStyleBitmap: () => _bitmapPipeline.StyleBitmap,
-                getIdPassBitmap: () => _bitmapPipeline.IdPassBitmap,
-                getCurrentViewPath: GetCurrentViewPath,
-                getDisplaySize: () => _bitmapPipeline.GetDisplaySize(_currentViewMode),
-                getCurrentViewMode: () => _currentViewMode,
-                isPickingMode: () => _isPickingMode,
-                isSketchingMode: () => _isSketchingMode,
+                currentDisplayBitmapProvider: () => _bitmapPipeline.CurrentDisplayBitmap,
+                styleBitmapProvider: () => _bitmapPipeline.StyleBitmap,
+                idPassBitmapProvider: () => _bitmapPipeline.IdPassBitmap,
+                currentPathProvider: GetCurrentViewPath,
+                imageSizeProvider: () => _bitmapPipeline.GetDisplaySize(_currentViewMode),
+                currentViewModeProvider: () => _currentViewMode,
+                isPickingModeProvider: () => _isPickingMode,
+                isSketchingModeProvider: () => _isSketchingMode,
                 onPixelPicked: OnPixelPicked,
-                onInpaintMaskBuilt: OnInpaintMaskBuilt)
+                onMaskBuilt: OnInpaintMaskBuilt)
             {
                 SketchColor = _sketchColor
             };
@@ -509,16 +509,16 @@ namespace obviVel.Rhino.UI
         private void ProcessImageAsync()
         {
             _bitmapPipeline.EnsureBuffersReady(
-                getViewMode: () => _currentViewMode,
+                viewModeProvider: () => _currentViewMode,
                 setCurveBuffersReady: ready => _adjustmentPanel?.SetCurveBuffersReady(ready),
-                invalidateViewer: () => _imageViewer?.InvalidateImage());
+                invalidate: () => _imageViewer?.InvalidateImage());
             if (!_bitmapPipeline.BuffersReady) return;
 
             _bitmapPipeline.Process(
-                getParams: () => _viewModel.ProcessingParams.Clone(),
-                getViewMode: () => _currentViewMode,
-                invalidateViewer: () => _imageViewer?.InvalidateImage(),
-                updateHistogram: (histogramData, curveLut, ready) =>
+                processingParamsProvider: () => _viewModel.ProcessingParams.Clone(),
+                viewModeProvider: () => _currentViewMode,
+                invalidate: () => _imageViewer?.InvalidateImage(),
+                updateCurveHistogram: (histogramData, curveLut, ready) =>
                     _adjustmentPanel?.UpdateCurveHistogram(histogramData, curveLut, ready));
         }
 
@@ -544,8 +544,8 @@ namespace obviVel.Rhino.UI
 
                 await _bitmapPipeline.LoadAsync(
                     paths,
-                    getViewMode: () => _currentViewMode,
-                    onCacheReady: () =>
+                    viewModeProvider: () => _currentViewMode,
+                    onBitmapLoaded: () =>
                     {
                         UpdateViewModeButtons();
                         _imageViewer?.InvalidateImage();
@@ -579,7 +579,7 @@ namespace obviVel.Rhino.UI
             _ => _viewModel.ResultPath
         };
 
-        public (string base64, string format)? Capture(IReadOnlyList<string> regionColorHexes)
+        public (string imageBase64, string maskBase64)? Capture(IReadOnlyList<string> regionColorHexes)
             => _imageViewer?.ProvideInpaintBase64(_bitmapPipeline.OriginalResultBitmap, regionColorHexes);
 
         private static string GetEditedFileName(string? sourcePath)

@@ -70,7 +70,7 @@ public class RhinoCaptureService : ICaptureService
         var doc = RhinoDoc.ActiveDoc;
         if (doc == null) return null;
 
-        if (vp is not null && vp.Kind == ViewportKind.ActiveView)
+        if (vp is not null && vp.Kind == ViewportKind.Active)
         {
             var match = doc.Views.FirstOrDefault(v => v.ActiveViewport.Name == vp.Name);
             if (match != null) return match;
@@ -80,7 +80,7 @@ public class RhinoCaptureService : ICaptureService
 
     private static IDisposable PushProjection(RhinoView view, ViewportDescriptor vp)
     {
-        if (vp == null || vp.Kind == ViewportKind.ActiveView)
+        if (vp == null || vp.Kind == ViewportKind.Active)
             return null;
 
         var rvp = view.ActiveViewport;
@@ -95,9 +95,9 @@ public class RhinoCaptureService : ICaptureService
             ViewportKind.Bottom => rvp.SetProjection(DefinedViewportProjection.Bottom, null, true),
             ViewportKind.Back => rvp.SetProjection(DefinedViewportProjection.Back, null, true),
             ViewportKind.Perspective => rvp.SetProjection(DefinedViewportProjection.Perspective, null, true),
-            ViewportKind.TwoPointPerspective => rvp.SetProjection(DefinedViewportProjection.TwoPointPerspective, null, true),
+            ViewportKind.TwoPoint => rvp.SetProjection(DefinedViewportProjection.TwoPointPerspective, null, true),
             ViewportKind.Isometric => ApplyIsometric(rvp),
-            ViewportKind.SavedNamedView => RestoreNamedView(vp.Name, rvp),
+            ViewportKind.Named => RestoreNamedView(vp.Name, rvp),
             _ => false
         };
 

@@ -9,7 +9,7 @@ namespace obviVel.Rhino.UI;
 /// </summary>
 internal static class EtoVisualTree
 {
-    public static void Walk(Eto.Forms.Control root, Action<Eto.Forms.Control> action)
+    public static void Walk(this Eto.Forms.Control root, Action<Eto.Forms.Control> action)
     {
         if (root == null) return;
         action(root);
@@ -26,7 +26,7 @@ internal static class EtoVisualTree
         }
     }
 
-    public static bool Any(Eto.Forms.Control root, Func<Eto.Forms.Control, bool> predicate)
+    public static bool Any(this Eto.Forms.Control root, Func<Eto.Forms.Control, bool> predicate)
     {
         if (root == null) return false;
         if (predicate(root)) return true;

@@ -9,7 +9,10 @@ public enum LoginErrorKind
     NetworkError,
     Timeout,
     ServerError,
-    Unknown
+    Unknown,
+    InvalidAddress,
+    HostUnreachable,
+    Canceled
 }
 
 public interface IAuthService

@@ -6,6 +6,6 @@ public interface IViewportService
 {
     IReadOnlyList<ViewportDescriptor> GetViewports();
     IReadOnlyList<string> GetDisplayModeNames();
-    ViewportDescriptor GetActiveViewport();
+    ViewportDescriptor? GetActiveViewport();
     string GetActiveDisplayModeName();
 }

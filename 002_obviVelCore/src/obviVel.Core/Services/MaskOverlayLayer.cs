@@ -6,4 +6,6 @@ public enum MaskOverlayLayer
     Fill,
     Halo,
     Core,
+    Transparent,
+    DarkHalo,
 }

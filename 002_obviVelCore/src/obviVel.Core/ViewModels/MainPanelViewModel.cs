@@ -753,7 +753,7 @@ namespace obviVel.Core.ViewModels
 
             if (UseIdPass)
             {
-                generatedPrompt += ". [ID PASS] Ignore virtual colors, use for segmentation boundaries only.";
+                generatedPrompt += " [ID PASS] Ignore virtual colors, use for segmentation boundaries only.";
             }
 
             return generatedPrompt;

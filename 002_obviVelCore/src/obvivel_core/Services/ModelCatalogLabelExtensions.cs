@@ -74,7 +74,7 @@ public static class ModelCatalogLabelExtensions
         return $"{baseLabel} · {FormatCredits(credits)} {unit}";
     }
 
-    public static string FormatCredits(decimal value) => value.ToString("0.0");
+    public static string FormatCredits(this decimal value) => value.ToString("0.0");
 
     private static decimal? GetGenerationCredits(this IModelCatalog catalog, string modelId, QualityLevel quality)
     {

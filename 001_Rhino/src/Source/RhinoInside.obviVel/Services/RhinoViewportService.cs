@@ -50,7 +50,7 @@ public class RhinoViewportService : IViewportService
             string name = table[i].Name;
             if (string.IsNullOrEmpty(name)) continue;
             if (!seen.Add(name)) continue;
-            list.Add(new ViewportDescriptor(name, ViewportKind.NamedView));
+            list.Add(new ViewportDescriptor(name, ViewportKind.Named));
         }
 
         return list;

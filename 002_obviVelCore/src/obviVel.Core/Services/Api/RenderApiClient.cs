@@ -116,7 +116,7 @@ public sealed class RenderApiClient : IRenderApiClient
         IProgress<RenderJobProgress>? progress,
         CancellationToken ct = default)
     {
-        var scale = level == UpscaleLevel.ConservativeDouble ? 2 : 4;
+        var scale = level == UpscaleLevel.X2 ? 2 : 4;
         var submit = await _gateway.PostAuthorizedJsonAsync<UpscaleRequestDto, RenderJobSubmitResponseDto>(
             "/render/upscale",
             new UpscaleRequestDto

@@ -50,16 +50,16 @@ namespace obviVel.Rhino.UI.Controls
         /// needed. Centralizes the Ghost + Bold=false + Radius preset that every panel
         /// with header action buttons currently has to assemble by hand.
         /// </summary>
-        public static RoundedButton CreateIconButton(string icon, string toolTip, int width = 24, int height = 24, float radius = 6f)
+        public static RoundedButton CreateIconButton(string icon, string toolTip, int width = 24, int height = 24, float radius = 6f, int? diameter = null)
         {
             return new RoundedButton
             {
                 Icon = icon,
                 ToolTip = toolTip,
-                Width = width,
-                Height = height,
+                Width = diameter ?? width,
+                Height = diameter ?? height,
                 Ghost = true,
-                Radius = radius,
+                Radius = diameter / 2f ?? radius,
                 Bold = false
             };
         }

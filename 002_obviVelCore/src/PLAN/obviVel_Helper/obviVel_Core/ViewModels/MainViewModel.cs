@@ -5,6 +5,7 @@ public enum MainPanelStatusKind
     Ready,
     AddedToQueue,
     GeneratingQueue,
+    Success,
     Other,
 }
 
@@ -12,7 +13,7 @@ public enum MainPanelStatusKind
 public enum QueueListViewMode
 {
     List,
-    Image,
+    Images,
 }
 
 /// <summary>연결이 끊긴 작업의 수동 회복 진행 상태.</summary>
@@ -28,4 +29,6 @@ public enum QueueRecoveryStatus
     Expired,
     /// <summary>회복 실패 — 수동 [재시도] 가능.</summary>
     Failed,
+    /// <summary>회복 중 오류 — ErrorMessage 표시.</summary>
+    Error,
 }
