@@ -87,6 +87,8 @@ public sealed class RhinoDoc
             view.ActiveViewport.ZoomExtents();
             RhinoView.RaiseCreate(view);
         }
+        // The active document's safe frame is now this document's.
+        SafeFrame.RaiseChanged(doc);
     }
 
     internal RenderSettings CurrentRenderSettings => _renderSettings;

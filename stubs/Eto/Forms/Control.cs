@@ -128,6 +128,9 @@ public abstract class Control : Widget
                 case Av.Panel panel:
                     panel.Background = brush;
                     break;
+                default:
+                    Native.SetValue(Av.Border.BackgroundProperty, brush);
+                    break;
             }
         }
     }
@@ -511,7 +514,7 @@ internal static class AvConvert
     {
         switch (control.Parent)
         {
-            case Av.HeaderedContentControl headered when headered.Header == control:
+            case Av.Primitives.HeaderedContentControl headered when headered.Header == control:
                 headered.Header = null;
                 break;
             case Av.ContentControl content:

@@ -74,11 +74,16 @@ public class TableLayout : Container
                 {
                     continue;
                 }
+                // A control given a size keeps it: it sits at the left (and centred vertically) of a larger cell.
                 var native = AvConvert.Adopt(control.Native);
                 Av.Grid.SetRow(native, r);
                 Av.Grid.SetColumn(native, c);
-                native.HorizontalAlignment = cell.HorizontalAlignment;
-                native.VerticalAlignment = cell.VerticalAlignment;
+                native.HorizontalAlignment = cell.HorizontalAlignment == AvLayout.HorizontalAlignment.Stretch && !double.IsNaN(native.Width)
+                    ? AvLayout.HorizontalAlignment.Left
+                    : cell.HorizontalAlignment;
+                native.VerticalAlignment = cell.VerticalAlignment == AvLayout.VerticalAlignment.Stretch && !double.IsNaN(native.Height)
+                    ? AvLayout.VerticalAlignment.Center
+                    : cell.VerticalAlignment;
                 _grid.Children.Add(native);
                 control.SetParent(this);
             }
@@ -119,7 +124,7 @@ public class TableCell
 
 public class StackLayout : Panel
 {
-    private Orientation _orientation;
+    private Orientation _orientation = Orientation.Vertical;
     private int _spacing;
     private HorizontalAlignment _horizontalContentAlignment;
     private VerticalAlignment _verticalContentAlignment;

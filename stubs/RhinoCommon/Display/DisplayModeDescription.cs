@@ -110,18 +110,18 @@ public sealed class DisplayModeDescription
         }
     }
 
-    // Reads a plain INI file:
+    // Reads a plain INI file ("On"/"Off" or true/false for switches):
     //   [DisplayMode]
-    //   Name=obviVel_EdgePass          (or EnglishName; the file name when missing)
-    //   Id=<guid>                      (a new id when missing)
+    //   Name=obviVel_EdgePass            (or EnglishName; the file name when missing)
+    //   Id=<guid>                        (a new id when missing)
     //   Background=#FFFFFF
-    //   Surface=None|Object|Id|#RRGGBB (how faces are filled)
-    //   Lighting=true|false
+    //   Surfaces=Shaded|Flat|None        (Flat: unlit unless Lighting says otherwise)
+    //   SurfaceColor=Object|ObjectId|#RRGGBB
+    //   Lighting=On|Off
     //   Transparency=0..1
-    //   Edges=None|#RRGGBB             (silhouettes and creases)
-    //   EdgeThickness=2
-    //   Wires=true|false               (all edges and isocurves, hidden ones too)
-    //   Grid=true|false
+    //   Edges=On|Off, EdgeColor=#000000, EdgeThickness=1   (silhouettes and creases)
+    //   Wires=On|Off                     (all edges and isocurves, hidden ones too)
+    //   Grid=On|Off
     // Returns the id of the imported mode, or Guid.Empty when the file cannot be read.
     public static Guid ImportFromFile(string filename)
     {
@@ -143,23 +143,27 @@ public sealed class DisplayModeDescription
         }
 
         string? Key(string key) => keys.TryGetValue(key, out var value) ? value : null;
-        Color? Colour(string? text) => text == null || text.Equals("None", StringComparison.OrdinalIgnoreCase) ? null : ColorTranslator.FromHtml(text);
-        bool Flag(string key, bool fallback) => bool.TryParse(Key(key), out var b) ? b : fallback;
+        bool Is(string? value, params string[] words) => value != null && words.Contains(value, StringComparer.OrdinalIgnoreCase);
+        bool Switch(string key, bool fallback) => Key(key) is { } v ? Is(v, "On", "True", "Yes", "1") : fallback;
         try
         {
-            var surface = Key("Surface") ?? "Object";
-            var fill = Enum.TryParse<SurfaceFill>(surface, true, out var f) && f != SurfaceFill.Fixed ? f : SurfaceFill.Fixed;
+            var surfaces = Key("Surfaces");
+            var surfaceColor = Key("SurfaceColor") ?? "Object";
+            var fill = Is(surfaces, "None", "Off") ? SurfaceFill.None
+                : Is(surfaceColor, "Object") ? SurfaceFill.Object
+                : Is(surfaceColor, "ObjectId", "Id") ? SurfaceFill.Id
+                : SurfaceFill.Fixed;
             var attributes = new DisplayPipelineAttributes
             {
-                Background = Colour(Key("Background")) ?? _grey,
+                Background = Key("Background") is { } background ? ColorTranslator.FromHtml(background) : _grey,
                 Surface = fill,
-                SurfaceColor = fill == SurfaceFill.Fixed ? ColorTranslator.FromHtml(surface) : Color.White,
-                Lighting = Flag("Lighting", true),
+                SurfaceColor = fill == SurfaceFill.Fixed ? ColorTranslator.FromHtml(surfaceColor) : Color.White,
+                Lighting = Switch("Lighting", !Is(surfaces, "Flat")),
                 Transparency = float.TryParse(Key("Transparency"), NumberStyles.Float, CultureInfo.InvariantCulture, out var t) ? t : 0,
-                EdgeColor = Colour(Key("Edges")),
+                EdgeColor = Switch("Edges", false) ? ColorTranslator.FromHtml(Key("EdgeColor") ?? "#000000") : null,
                 EdgeThickness = int.TryParse(Key("EdgeThickness"), out var thickness) ? thickness : 1,
-                Wires = Flag("Wires", false),
-                Grid = Flag("Grid", true)
+                Wires = Switch("Wires", false),
+                Grid = Switch("Grid", true)
             };
             var name = Key("Name") ?? Key("EnglishName") ?? Path.GetFileNameWithoutExtension(filename);
             var id = Guid.TryParse(Key("Id"), out var parsed) && !_builtInIds.Contains(parsed) ? parsed : Guid.NewGuid();

@@ -159,7 +159,7 @@ public class CustomSlider : Panel
 
     private void OnTrackMouseDown(object? sender, MouseEventArgs e)
     {
-        if (!Enabled || e.Buttons != MouseButtons.Primary) return;
+        Console.WriteLine("DBG down " + e.Buttons); if (!Enabled || e.Buttons != MouseButtons.Primary) return;
         CommitActiveEditor();
         _dragging = true;
         ValueChangeStarted?.Invoke(this, EventArgs.Empty);
@@ -181,7 +181,7 @@ public class CustomSlider : Panel
 
     private void OnTrackMouseDoubleClick(object? sender, MouseEventArgs e)
     {
-        if (Enabled) ApplyUserValue(_default);
+        Console.WriteLine("DBG dblclick"); if (Enabled) ApplyUserValue(_default);
     }
 
     private void OnTrackPaint(object? sender, PaintEventArgs e)

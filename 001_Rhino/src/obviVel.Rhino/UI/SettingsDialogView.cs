@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using obviVel.Core.DI;
 using obviVel.Core.Services;
 using obviVel.Core.ViewModels;
-using obviVel.Rhino.UI.Common;
 using obviVel.Rhino.UI.Controls;
 using Eto.Drawing;
 using Eto.Forms;
