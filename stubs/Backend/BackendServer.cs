@@ -95,7 +95,7 @@ public static class BackendServer
         app.MapPost("/auth/logout", async (HttpRequest r) =>
         {
             var header = r.Headers.Authorization.ToString();
-            store.Logout(r.ContentLength > 0 ? (await Body<RefreshIn>(r)).RefreshToken : null, header.Length > 7 ? header[7..].Trim() : null);
+            store.Logout(r.HasJsonContentType() ? (await Body<RefreshIn>(r)).RefreshToken : null, header.Length > 7 ? header[7..].Trim() : null);
             return Results.NoContent();
         }).AllowAnonymous();
         app.MapGet("/auth/me", (HttpContext c) => Ok(store.Me(User(c))));

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
+using obviVel.Backend;
 using obviVel.Core.Models;
 using obviVel.Core.Services;
 using obviVel.Core.Services.Api;
@@ -23,7 +24,7 @@ public sealed class ApiClientTests(BackendFixture backend)
     }
 
     [Fact]
-    public async Task LoginThenBalanceIsUnpaidUntilSet()
+    public async Task LoginBalanceUnpaidUntilSetAndLogoutRevokes()
     {
         var settings = backend.NewSettings();
         using var services = backend.CreateServices(settings);
@@ -42,6 +43,10 @@ public sealed class ApiClientTests(BackendFixture backend)
         backend.SetBalance(12.5m);
         Assert.Equal(12.5m, await api.GetBalanceAsync());
         backend.SetBalance(0m);
+        var refreshToken = settings.RefreshToken;
+        await auth.LogoutAsync();
+        Assert.False(auth.IsLoggedIn);
+        Assert.Throws<ApiError>(() => backend.Store.Refresh(refreshToken));
     }
 
     [Theory]

@@ -159,7 +159,7 @@ public class CustomSlider : Panel
 
     private void OnTrackMouseDown(object? sender, MouseEventArgs e)
     {
-        Console.WriteLine("DBG down " + e.Buttons); if (!Enabled || e.Buttons != MouseButtons.Primary) return;
+        if (!Enabled || e.Buttons != MouseButtons.Primary) return;
         CommitActiveEditor();
         _dragging = true;
         ValueChangeStarted?.Invoke(this, EventArgs.Empty);
@@ -181,7 +181,12 @@ public class CustomSlider : Panel
 
     private void OnTrackMouseDoubleClick(object? sender, MouseEventArgs e)
     {
-        Console.WriteLine("DBG dblclick"); if (Enabled) ApplyUserValue(_default);
+        if (!Enabled) return;
+        // The second press of a double click has already started a drag: end it on the default.
+        if (!_dragging) ValueChangeStarted?.Invoke(this, EventArgs.Empty);
+        _dragging = false;
+        Value = _default;
+        ValueChangeCompleted?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnTrackPaint(object? sender, PaintEventArgs e)
