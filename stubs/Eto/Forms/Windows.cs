@@ -14,9 +14,11 @@ public abstract class Window : Panel
     internal Window()
         : base(new Av.Window { SizeToContent = Av.SizeToContent.WidthAndHeight })
     {
+        // Keyboard input follows the newly shown window, also where no window manager activates it.
         NativeWindow.Opened += (_, _) =>
         {
             OpenWindows.Add(this);
+            NativeWindow.Focus();
             RaiseShown();
         };
         NativeWindow.Closing += (_, e) => Closing?.Invoke(this, e);
