@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Eto.Drawing;
 using Av = Avalonia.Controls;
+using AvLayout = Avalonia.Layout;
 using AvMedia = Avalonia.Media;
 
 namespace Eto.Forms;
@@ -63,10 +64,7 @@ public abstract class Control : Widget
         native.Loaded += (_, _) =>
         {
             Load?.Invoke(this, EventArgs.Empty);
-            if (native is not Av.Window)
-            {
-                RaiseShown();
-            }
+            Shown?.Invoke(this, EventArgs.Empty);
         };
         native.PropertyChanged += (_, e) =>
         {
@@ -206,8 +204,6 @@ public abstract class Control : Widget
     protected virtual void OnMouseLeave(MouseEventArgs e) => MouseLeave?.Invoke(this, e);
 
     internal void SetParent(Container? parent) => Parent = parent;
-
-    internal void RaiseShown() => Shown?.Invoke(this, EventArgs.Empty);
 
     // Width/Height of 0 or less mean "no preferred size": the layout decides.
     internal void SetNativeSize(int? width, int? height)
@@ -396,7 +392,11 @@ public class Panel : Container
             }
             _content = value;
             value?.SetParent(this);
-            SetNativeContent(value == null ? null : AvConvert.Adopt(value.Native));
+            if (value != null)
+            {
+                AvConvert.Align(AvConvert.Adopt(value.Native), AvLayout.HorizontalAlignment.Stretch, AvLayout.VerticalAlignment.Stretch, true, true);
+            }
+            SetNativeContent(value?.Native);
         }
     }
 
@@ -506,6 +506,26 @@ internal static class AvConvert
         target.SetValue(Av.Documents.TextElement.FontFamilyProperty, new AvMedia.FontFamily(font.Native.FontFamily.Name));
         target.SetValue(Av.Documents.TextElement.FontSizeProperty, font.Native.SizeInPoints * 96.0 / 72.0);
         target.SetValue(Av.Documents.TextElement.FontWeightProperty, font.Native.Bold ? AvMedia.FontWeight.Bold : AvMedia.FontWeight.Normal);
+    }
+
+    // As in Eto, a control fills a scaled cell (or a panel), its given size then being the least it gets;
+    // elsewhere it keeps its given size, at the left and centred vertically.
+    public static void Align(Av.Control native, AvLayout.HorizontalAlignment horizontal, AvLayout.VerticalAlignment vertical, bool fillWidth, bool fillHeight)
+    {
+        if (fillWidth && horizontal == AvLayout.HorizontalAlignment.Stretch && !double.IsNaN(native.Width))
+        {
+            (native.MinWidth, native.Width) = (Math.Max(native.MinWidth, native.Width), double.NaN);
+        }
+        if (fillHeight && vertical == AvLayout.VerticalAlignment.Stretch && !double.IsNaN(native.Height))
+        {
+            (native.MinHeight, native.Height) = (Math.Max(native.MinHeight, native.Height), double.NaN);
+        }
+        native.HorizontalAlignment = horizontal == AvLayout.HorizontalAlignment.Stretch && !double.IsNaN(native.Width)
+            ? AvLayout.HorizontalAlignment.Left
+            : horizontal;
+        native.VerticalAlignment = vertical == AvLayout.VerticalAlignment.Stretch && !double.IsNaN(native.Height)
+            ? AvLayout.VerticalAlignment.Center
+            : vertical;
     }
 
     // Takes a control away from its current Avalonia parent so it can be placed elsewhere.

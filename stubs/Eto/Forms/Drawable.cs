@@ -58,27 +58,31 @@ public class Drawable : Panel
             _frame = null;
         }
 
+        // Paints at the screen's pixel density; handlers draw in control units.
         public override void Render(AvMedia.DrawingContext context)
         {
-            var width = (int)Bounds.Width;
-            var height = (int)Bounds.Height;
             if (GetValue(BackgroundProperty) is { } background)
             {
                 context.FillRectangle(background, new Avalonia.Rect(Bounds.Size));
             }
+            var scale = VisualRoot?.RenderScaling ?? 1.0;
+            var width = (int)Math.Ceiling(Bounds.Width * scale);
+            var height = (int)Math.Ceiling(Bounds.Height * scale);
             if (Owner == null || width <= 0 || height <= 0)
             {
                 return;
             }
             using var bitmap = new SD.Bitmap(width, height, SDI.PixelFormat.Format32bppPArgb);
-            using (var graphics = new Drawing.Graphics(SD.Graphics.FromImage(bitmap)))
+            var native = SD.Graphics.FromImage(bitmap);
+            native.ScaleTransform((float)scale, (float)scale);
+            using (var graphics = new Drawing.Graphics(native))
             {
                 Owner.OnPaint(new PaintEventArgs(graphics));
             }
             if (_frame == null || _frame.PixelSize.Width != width || _frame.PixelSize.Height != height)
             {
                 ReleaseFrame();
-                _frame = new AvMedia.Imaging.WriteableBitmap(new Avalonia.PixelSize(width, height), new Avalonia.Vector(96, 96),
+                _frame = new AvMedia.Imaging.WriteableBitmap(new Avalonia.PixelSize(width, height), new Avalonia.Vector(96 * scale, 96 * scale),
                     Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Premul);
             }
             var data = bitmap.LockBits(new SD.Rectangle(0, 0, width, height), SDI.ImageLockMode.ReadOnly, SDI.PixelFormat.Format32bppPArgb);
@@ -96,7 +100,7 @@ public class Drawable : Panel
             {
                 bitmap.UnlockBits(data);
             }
-            context.DrawImage(_frame, new Avalonia.Rect(0, 0, width, height));
+            context.DrawImage(_frame, new Avalonia.Rect(Bounds.Size));
         }
     }
 }

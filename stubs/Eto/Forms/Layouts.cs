@@ -59,31 +59,26 @@ public class TableLayout : Container
             .Select(c => Rows.Any(r => r.Cells.ElementAtOrDefault(c)?.ScaleWidth == true)).ToArray();
         var anyColumnScaled = scaledColumns.Any(s => s);
         var anyRowScaled = Rows.Any(r => r.ScaleHeight);
+        var starColumns = new bool[columns];
         for (var c = 0; c < columns; c++)
         {
-            var scale = scaledColumns[c] || (!anyColumnScaled && ScaleLastColumn && c == columns - 1);
-            _grid.ColumnDefinitions.Add(new Av.ColumnDefinition(scale ? Av.GridLength.Star : Av.GridLength.Auto));
+            starColumns[c] = scaledColumns[c] || (!anyColumnScaled && ScaleLastColumn && c == columns - 1);
+            _grid.ColumnDefinitions.Add(new Av.ColumnDefinition(starColumns[c] ? Av.GridLength.Star : Av.GridLength.Auto));
         }
         for (var r = 0; r < Rows.Count; r++)
         {
-            var scale = Rows[r].ScaleHeight || (!anyRowScaled && ScaleLastRow && r == Rows.Count - 1);
-            _grid.RowDefinitions.Add(new Av.RowDefinition(scale ? Av.GridLength.Star : Av.GridLength.Auto));
+            var starRow = Rows[r].ScaleHeight || (!anyRowScaled && ScaleLastRow && r == Rows.Count - 1);
+            _grid.RowDefinitions.Add(new Av.RowDefinition(starRow ? Av.GridLength.Star : Av.GridLength.Auto));
             for (var c = 0; c < Rows[r].Cells.Count; c++)
             {
                 if (Rows[r].Cells[c] is not { Control: { } control } cell)
                 {
                     continue;
                 }
-                // A control given a size keeps it: it sits at the left (and centred vertically) of a larger cell.
                 var native = AvConvert.Adopt(control.Native);
                 Av.Grid.SetRow(native, r);
                 Av.Grid.SetColumn(native, c);
-                native.HorizontalAlignment = cell.HorizontalAlignment == AvLayout.HorizontalAlignment.Stretch && !double.IsNaN(native.Width)
-                    ? AvLayout.HorizontalAlignment.Left
-                    : cell.HorizontalAlignment;
-                native.VerticalAlignment = cell.VerticalAlignment == AvLayout.VerticalAlignment.Stretch && !double.IsNaN(native.Height)
-                    ? AvLayout.VerticalAlignment.Center
-                    : cell.VerticalAlignment;
+                AvConvert.Align(native, cell.HorizontalAlignment, cell.VerticalAlignment, starColumns[c], starRow);
                 _grid.Children.Add(native);
                 control.SetParent(this);
             }
@@ -406,8 +401,10 @@ public class Scrollable : Panel
     {
         if (_scroll.Content is Av.Control child)
         {
-            child.HorizontalAlignment = _expandContentWidth ? AvLayout.HorizontalAlignment.Stretch : AvLayout.HorizontalAlignment.Left;
-            child.VerticalAlignment = _expandContentHeight ? AvLayout.VerticalAlignment.Stretch : AvLayout.VerticalAlignment.Top;
+            AvConvert.Align(child,
+                _expandContentWidth ? AvLayout.HorizontalAlignment.Stretch : AvLayout.HorizontalAlignment.Left,
+                _expandContentHeight ? AvLayout.VerticalAlignment.Stretch : AvLayout.VerticalAlignment.Top,
+                _expandContentWidth, _expandContentHeight);
         }
     }
 }
@@ -417,7 +414,7 @@ public class Expander : Panel
     private Control? _header;
 
     public Expander()
-        : base(new Av.Expander { HorizontalContentAlignment = AvLayout.HorizontalAlignment.Stretch })
+        : base(new Av.Expander { HorizontalAlignment = AvLayout.HorizontalAlignment.Stretch, HorizontalContentAlignment = AvLayout.HorizontalAlignment.Stretch })
     {
         Native.PropertyChanged += (_, e) =>
         {

@@ -9,17 +9,19 @@ namespace Eto.Forms;
 public abstract class Window : Panel
 {
     internal static readonly List<Window> OpenWindows = [];
+    private Av.Window? _centreOn;
+    private bool _locationSet;
 
     // Eto windows size to their content until a size is given.
     internal Window()
         : base(new Av.Window { SizeToContent = Av.SizeToContent.WidthAndHeight })
     {
-        // Keyboard input follows the newly shown window, also where no window manager activates it.
+        // Once shown: centred on its owner, keyboard focus on its first control (also where no window manager activates it).
         NativeWindow.Opened += (_, _) =>
         {
             OpenWindows.Add(this);
-            NativeWindow.Focus();
-            RaiseShown();
+            CentreOnOwner();
+            Avalonia.Input.KeyboardNavigationHandler.GetNext(NativeWindow, Avalonia.Input.NavigationDirection.Next)?.Focus();
         };
         NativeWindow.Closing += (_, e) => Closing?.Invoke(this, e);
         NativeWindow.Closed += (_, _) =>
@@ -68,7 +70,7 @@ public abstract class Window : Panel
         get => new(NativeWindow.Position.X, NativeWindow.Position.Y);
         set
         {
-            NativeWindow.WindowStartupLocation = Av.WindowStartupLocation.Manual;
+            _locationSet = true;
             NativeWindow.Position = new Avalonia.PixelPoint(value.X, value.Y);
         }
     }
@@ -90,19 +92,40 @@ public abstract class Window : Panel
 
     internal override void SetNativeContent(Av.Control? child) => NativeWindow.Content = child;
 
-    // The visible Avalonia window this one is shown over, centred on it unless a location was set.
-    internal Av.Window? ShownOwner(Window? owner)
+    // Readies the window to show; returns the visible Avalonia window it is shown over (and centred on, unless a location was set).
+    internal Av.Window? PrepareShow(Window? owner)
     {
-        var native = owner?.NativeWindow;
-        if (native is not { IsVisible: true })
+        KeepMinimumSize();
+        _centreOn = owner?.NativeWindow is { IsVisible: true } native ? native : null;
+        return _centreOn;
+    }
+
+    // A window sized to its content is still at least MinimumSize (Avalonia keeps that only for resizable windows).
+    private void KeepMinimumSize()
+    {
+        if (NativeWindow.SizeToContent == Av.SizeToContent.Manual || (MinimumSize.Width <= 0 && MinimumSize.Height <= 0))
         {
-            return null;
+            return;
         }
-        if (NativeWindow.WindowStartupLocation != Av.WindowStartupLocation.Manual)
+        NativeWindow.Measure(Avalonia.Size.Infinity);
+        var content = NativeWindow.DesiredSize;
+        if (content.Width < MinimumSize.Width || content.Height < MinimumSize.Height)
         {
-            NativeWindow.WindowStartupLocation = Av.WindowStartupLocation.CenterOwner;
+            SetNativeSize((int)Math.Ceiling(Math.Max(content.Width, MinimumSize.Width)), (int)Math.Ceiling(Math.Max(content.Height, MinimumSize.Height)));
         }
-        return native;
+    }
+
+    private void CentreOnOwner()
+    {
+        if (_centreOn == null || _locationSet)
+        {
+            return;
+        }
+        var width = double.IsNaN(NativeWindow.Width) ? NativeWindow.ClientSize.Width : NativeWindow.Width;
+        var height = double.IsNaN(NativeWindow.Height) ? NativeWindow.ClientSize.Height : NativeWindow.Height;
+        NativeWindow.Position = new Avalonia.PixelPoint(
+            _centreOn.Position.X + (int)(_centreOn.ClientSize.Width - width) / 2,
+            _centreOn.Position.Y + (int)(_centreOn.ClientSize.Height - height) / 2);
     }
 
     protected override void Dispose(bool disposing)
@@ -119,7 +142,7 @@ public class Form : Window
 {
     public void Show()
     {
-        if (ShownOwner(Owner) is { } owner)
+        if (PrepareShow(Owner) is { } owner)
         {
             NativeWindow.Show(owner);
         }
@@ -174,7 +197,7 @@ public class Dialog : Window
         var frame = new DispatcherFrame();
         EventHandler closed = (_, _) => frame.Continue = false;
         NativeWindow.Closed += closed;
-        if (ShownOwner(owner as Window ?? owner?.ParentWindow ?? Owner) is { } ownerWindow)
+        if (PrepareShow(owner as Window ?? owner?.ParentWindow ?? Owner) is { } ownerWindow)
         {
             _ = NativeWindow.ShowDialog(ownerWindow);
         }

@@ -122,7 +122,7 @@ public class MainPanelView : Panel
 
         Content = new Scrollable { Content = layout, Border = BorderType.None };
 
-        _renderBtn.Click += (_, _) => _viewModel.RenderCommand.Execute(null);
+        _renderBtn.Click += (_, _) => OnRenderButtonClicked();
         _addToQueueBtn.Click += (_, _) => _viewModel.AddToQueueCommand.Execute(null);
         _queueListBtn.Click += (_, _) => OnQueueListClicked();
         _viewModel.RenderCompleted += OnRenderCompleted;
@@ -184,7 +184,11 @@ public class MainPanelView : Panel
     {
         bool busy = _viewModel.IsRendering || _viewModel.IsAddingToQueue || _viewModel.IsQueueGenerating;
         _queueListBtn.Enabled = !busy;
-        _renderBtn.Enabled = !busy && _viewModel.RenderCommand.CanExecute(null);
+        // While a render runs, the render button cancels it.
+        _renderBtn.Enabled = _viewModel.IsRendering
+            ? _viewModel.CancelRenderCommand.CanExecute(null)
+            : !busy && _viewModel.RenderCommand.CanExecute(null);
+        UpdateRenderButtonLabel();
         _addToQueueBtn.Enabled = !busy && _viewModel.AddToQueueCommand.CanExecute(null);
         _progressBar.Indeterminate = _viewModel.IsRendering || _viewModel.IsQueueGenerating;
     }
@@ -239,7 +243,15 @@ public class MainPanelView : Panel
     private void UpdateRenderButtonLabel()
     {
         var baseLabel = Localization.Get("GenerateImage");
-        _renderBtn.Text = baseLabel + _viewModel.EstimatedCreditsLabel;
+        _renderBtn.Text = _viewModel.IsRendering ? Localization.Get("Cancel") : baseLabel + _viewModel.EstimatedCreditsLabel;
+    }
+
+    private void OnRenderButtonClicked()
+    {
+        if (_viewModel.IsRendering)
+            _viewModel.CancelRenderCommand.Execute(null);
+        else
+            _viewModel.RenderCommand.Execute(null);
     }
 
     private void OnRenderCompleted(RenderingMetadata metadata)
@@ -261,7 +273,7 @@ public class MainPanelView : Panel
             {
                 timer.Stop();
                 if (IsDisposed) return;
-                if (_viewModel.StatusKind == MainPanelStatusKind.Success)
+                if (_viewModel.StatusKind == MainPanelStatusKind.AddedToQueue)
                     _viewModel.SetReady();
             };
             timer.Start();

@@ -124,7 +124,10 @@ internal sealed class InputExpanderControl : Panel
 
         _viewportBinder = new ViewBinder(_viewport);
         _viewportBinder
-            .Bind(() => _viewport.Viewports, vps => _viewportDropDown.DataStore = vps)
+            .Bind(() => _viewport.Viewports, vps => {
+                _viewportDropDown.DataStore = vps;
+                SelectDropDownValue(_viewportDropDown, _viewport.SelectedViewport);
+            })
             .Bind(() => _viewport.SelectedViewport, v => SelectDropDownValue(_viewportDropDown, v))
             .Bind(() => _viewport.DisplayModes, dms => {
                 _displayModeDropDown.DataStore = dms;

@@ -64,10 +64,13 @@ internal sealed class OutputExpanderControl : Panel
         var fileName = rhinoDoc?.Name ?? "Untitled";
         if (fileName.EndsWith(".3dm"))
             fileName = fileName[..^4]; // Remove ".3dm" extension
+        // The name shown is the one the render uses.
+        if (string.IsNullOrEmpty(_output.FileName))
+            _output.FileName = fileName;
         _fileNameTextBox = new TextBox
         {
             Width = 0,
-            Text = string.IsNullOrEmpty(_output.FileName) ? fileName : _output.FileName
+            Text = _output.FileName
         };
 
         var layout = new DynamicLayout

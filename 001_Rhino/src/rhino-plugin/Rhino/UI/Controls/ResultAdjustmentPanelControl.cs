@@ -153,6 +153,7 @@ namespace obviVel.Rhino.UI.Controls
         public void SetStatusText(string statusText)
         {
             if (_statusLabel != null) _statusLabel.Text = statusText;
+            Console.WriteLine($"DBG regen {_btnRegenerate?.Width} status {_statusLabel?.Width} prog {_progressBar?.Width} inpaint {_btnInpaint?.Width} upscale {_btnUpscale?.Width}");
         }
 
         public void SetPickingStatus(bool isPickingMode)

@@ -5,7 +5,6 @@ public enum MainPanelStatusKind
     Ready,
     AddedToQueue,
     GeneratingQueue,
-    Success,
     Other,
 }
 
