@@ -22,9 +22,15 @@ public abstract class Control : Widget
     internal Control(Av.Control native)
     {
         Native = native;
+        // As in Eto, the second press of a double click raises MouseDoubleClick, even when the first one
+        // landed on a control that has since been replaced: the click count belongs to the pointer.
         native.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
-            RaiseMouse(e, e.GetPosition(native), ToButtons(e.GetCurrentPoint(native).Properties.PointerUpdateKind), default, OnMouseDown),
-            RoutingStrategies.Bubble, true);
+        {
+            var buttons = ToButtons(e.GetCurrentPoint(native).Properties.PointerUpdateKind);
+            if (e.ClickCount == 2 && buttons == MouseButtons.Primary)
+                RaiseMouse(e, e.GetPosition(native), buttons, default, a => MouseDoubleClick?.Invoke(this, a));
+            RaiseMouse(e, e.GetPosition(native), buttons, default, OnMouseDown);
+        }, RoutingStrategies.Bubble, true);
         native.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
             RaiseMouse(e, e.GetPosition(native), ToButtons(e.InitialPressMouseButton), default, OnMouseUp),
             RoutingStrategies.Bubble, true);
@@ -37,9 +43,6 @@ public abstract class Control : Widget
         }, RoutingStrategies.Bubble, true);
         native.AddHandler(InputElement.PointerWheelChangedEvent, (_, e) =>
             RaiseMouse(e, e.GetPosition(native), ToButtons(e.GetCurrentPoint(native).Properties), new SizeF((float)e.Delta.X, (float)e.Delta.Y), a => MouseWheel?.Invoke(this, a)),
-            RoutingStrategies.Bubble, true);
-        native.AddHandler(InputElement.DoubleTappedEvent, (_, e) =>
-            RaiseMouse(e, e.GetPosition(native), MouseButtons.Primary, default, a => MouseDoubleClick?.Invoke(this, a)),
             RoutingStrategies.Bubble, true);
         native.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {

@@ -211,8 +211,11 @@ internal sealed class AccountBarControl : Panel
         using var dialog = new LoginDialogView(
             ActivatorUtilities.CreateInstance<LoginViewModel>(_services)
         );
-        if (dialog.ShowModal(this))
-            _viewModel.RefreshBalanceCommand.Execute(null);
+        if (!dialog.ShowModal(this))
+            return;
+        // A "please log in" left in the status line is stale once signed in.
+        _viewModel.SetReady();
+        _viewModel.RefreshBalanceCommand.Execute(null);
     }
 
     private static Color AccountBadgeColorLoggedIn() =>
