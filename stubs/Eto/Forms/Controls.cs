@@ -348,19 +348,21 @@ public class ListBox : ListControl
 {
     private ContextMenu _contextMenu;
 
+    // The items take the right button for selection, so the menu is opened here on its release, as Eto does.
     public ListBox()
         : base(new Av.ListBox())
     {
+        Native.AddHandler(Avalonia.Input.InputElement.PointerReleasedEvent, (_, e) =>
+        {
+            if (e.InitialPressMouseButton == Avalonia.Input.MouseButton.Right)
+                _contextMenu?.Show(this);
+        }, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
     }
 
     public ContextMenu ContextMenu
     {
         get => _contextMenu;
-        set
-        {
-            _contextMenu = value;
-            Native.ContextMenu = value?.Native;
-        }
+        set => _contextMenu = value;
     }
 }
 
