@@ -239,6 +239,8 @@ public sealed class HostWindow : Form
     private void ApplyTheme()
     {
         var dark = HostUtils.RunningInDarkMode;
+        // The host's native controls follow its theme, as Rhino's do.
+        Avalonia.Application.Current!.RequestedThemeVariant = dark ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
         var background = dark ? Color.FromArgb(45, 45, 48) : Color.FromArgb(236, 236, 236);
         var text = dark ? Colors.White : Colors.Black;
         BackgroundColor = background;

@@ -56,7 +56,7 @@ public class TableLayout : Container
         _grid.ColumnDefinitions.Clear();
         var columns = Rows.Count == 0 ? 0 : Rows.Max(r => r.Cells.Count);
         var scaledColumns = Enumerable.Range(0, columns)
-            .Select(c => Rows.Any(r => r.Cells.ElementAtOrDefault(c)?.ScaleWidth == true)).ToArray();
+            .Select(c => Rows.Any(r => c < r.Cells.Count && (r.Cells[c]?.ScaleWidth ?? true))).ToArray(); // Eto: a null cell is a scaled blank
         var anyColumnScaled = scaledColumns.Any(s => s);
         var anyRowScaled = Rows.Any(r => r.ScaleHeight);
         var starColumns = new bool[columns];

@@ -119,6 +119,9 @@ namespace obviVel.Rhino.UI
                     case nameof(ResultDialogViewModel.IsProcessing):
                         _adjustmentPanel?.SetProcessing(_viewModel.IsProcessing);
                         break;
+                    case nameof(ResultDialogViewModel.Progress):
+                        _adjustmentPanel?.SetProgress(_viewModel.Progress);
+                        break;
                     case nameof(ResultDialogViewModel.Brightness):
                     case nameof(ResultDialogViewModel.Saturation):
                     case nameof(ResultDialogViewModel.CurveShadows):
@@ -149,6 +152,11 @@ namespace obviVel.Rhino.UI
                         _adjustmentPanel?.RefreshModelDropDown();
                         break;
                     case nameof(ResultDialogViewModel.SelectedQuality):
+                        _adjustmentPanel?.SetSelectedQuality();
+                        break;
+                    case nameof(ResultDialogViewModel.AvailableQualityLabels):
+                        _adjustmentPanel?.RefreshQualityDropDown();
+                        break;
                     case nameof(ResultDialogViewModel.EstimatedCreditsLabel):
                         _adjustmentPanel?.UpdateRegenerateButtonLabel();
                         break;
@@ -160,7 +168,11 @@ namespace obviVel.Rhino.UI
                         break;
                     case nameof(ResultDialogViewModel.HasInpaintMask):
                         if (!_viewModel.HasInpaintMask)
+                        {
+                            // The sketch went out with the inpaint request: the new result carries it.
                             _imageViewer?.ClearMask();
+                            _imageViewer?.ClearSketch();
+                        }
                         break;
                     case nameof(ResultDialogViewModel.CanUpscaleX2):
                     case nameof(ResultDialogViewModel.CanUpscaleX4):
@@ -558,8 +570,11 @@ namespace obviVel.Rhino.UI
             }
             finally
             {
-                _adjustmentPanel?.SetProcessing(false);
-                _adjustmentPanel?.SetStatusText("> " + Localization.Get("Ready") + " <");
+                // Keep a result the view model reported meanwhile (e.g. "Upscale complete").
+                _adjustmentPanel?.SetProcessing(_viewModel.IsProcessing);
+                _adjustmentPanel?.SetStatusText(_viewModel.StatusText == Localization.Get("Ready")
+                    ? "> " + Localization.Get("Ready") + " <"
+                    : _viewModel.StatusText);
             }
         }
 
@@ -602,7 +617,8 @@ namespace obviVel.Rhino.UI
         private void SaveAsImage()
         {
             if (_bitmapPipeline.ProcessedBitmap == null) return;
-            var dialog = new SaveFileDialog { FileName = GetEditedFileName(_viewModel.ResultPath ?? "result") };
+            var dir = Path.GetDirectoryName(_viewModel.ResultPath) ?? string.Empty;
+            var dialog = new SaveFileDialog { FileName = Path.Combine(dir, GetEditedFileName(_viewModel.ResultPath ?? "result") + ".png") };
             dialog.Filters.Add(new FileFilter("PNG", ".png"));
             if (dialog.ShowDialog(this) == DialogResult.Ok)
                 TrySaveBitmap(dialog.FileName);

@@ -18,18 +18,24 @@ namespace obviVel.Rhino.Services
             int lastX = bitmap.Width - 1;
             int lastY = bitmap.Height - 1;
 
+            // Whole sampled rows and columns: thin edge lines cross them where they would miss a grid of points.
             foreach (int y in SamplePositions(yStep, lastY))
+            foreach (int x in SamplePositions(1, lastX))
+                if (Sample(x, y)) return true;
             foreach (int x in SamplePositions(xStep, lastX))
+            foreach (int y in SamplePositions(1, lastY))
+                if (Sample(x, y)) return true;
+
+            return false;
+
+            bool Sample(int x, int y)
             {
                 var pixel = bitmap.GetPixel(x, y);
                 int luminance = (pixel.R * 299 + pixel.G * 587 + pixel.B * 114) / 1000;
                 min = System.Math.Min(min, luminance);
                 max = System.Math.Max(max, luminance);
-                if (max - min >= MinimumLuminanceRange)
-                    return true;
+                return max - min >= MinimumLuminanceRange;
             }
-
-            return false;
         }
 
         private static IEnumerable<int> SamplePositions(int step, int last)

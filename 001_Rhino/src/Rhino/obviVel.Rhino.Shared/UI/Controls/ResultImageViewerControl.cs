@@ -156,7 +156,21 @@ public sealed class ResultImageViewerControl : Eto.Forms.Panel
 
         using var resultStream = new MemoryStream();
         using var maskStream = new MemoryStream();
-        originalResultBitmap.Save(resultStream, ImageFormat.Png);
+        if (_sketchOverlay is null)
+        {
+            originalResultBitmap.Save(resultStream, ImageFormat.Png);
+        }
+        else
+        {
+            // The sketch guides the inpaint: it goes out drawn onto the result.
+            using var sketched = new Bitmap(originalResultBitmap.Width, originalResultBitmap.Height, PixelFormat.Format32bppRgba);
+            using (var g = new Graphics(sketched))
+            {
+                g.DrawImage(originalResultBitmap, 0, 0, sketched.Width, sketched.Height);
+                g.DrawImage(_sketchOverlay, 0, 0, sketched.Width, sketched.Height);
+            }
+            sketched.Save(resultStream, ImageFormat.Png);
+        }
         maskBitmap.Save(maskStream, ImageFormat.Png);
 
         return (Convert.ToBase64String(resultStream.ToArray()),

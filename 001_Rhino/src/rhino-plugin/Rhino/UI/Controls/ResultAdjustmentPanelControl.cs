@@ -35,6 +35,7 @@ namespace obviVel.Rhino.UI.Controls
         private TextArea _promptArea;
         private CustomToggle _translationToggle;
         private DropDown _modelDropDown;
+        private DropDown _qualityDropDown;
         private RoundedButton _btnRegenerate;
         private RoundedButton _btnSketch;
         private RoundedButton _btnSketchColor;
@@ -148,12 +149,20 @@ namespace obviVel.Rhino.UI.Controls
             if (_progressBar == null) return;
             _progressBar.Visible = isProcessing;
             _progressBar.Indeterminate = isProcessing;
+            UpdateRegenerateButtonLabel();
+        }
+
+        /// <summary>Shows the job's reported progress (0..1) once it has one.</summary>
+        public void SetProgress(float progress)
+        {
+            if (_progressBar == null || !_progressBar.Visible) return;
+            _progressBar.Indeterminate = false;
+            _progressBar.Value = (int)(progress * 100);
         }
 
         public void SetStatusText(string statusText)
         {
             if (_statusLabel != null) _statusLabel.Text = statusText;
-            Console.WriteLine($"DBG regen {_btnRegenerate?.Width} status {_statusLabel?.Width} prog {_progressBar?.Width} inpaint {_btnInpaint?.Width} upscale {_btnUpscale?.Width}");
         }
 
         public void SetPickingStatus(bool isPickingMode)
@@ -213,6 +222,46 @@ namespace obviVel.Rhino.UI.Controls
             UpdateRegenerateButtonLabel();
         }
 
+        public void SetSelectedQuality()
+        {
+            if (_qualityDropDown == null) return;
+            _isSyncingOptions = true;
+            try
+            {
+                _qualityDropDown.SelectedIndex = IndexOf(_viewModel.AvailableQualities, _viewModel.SelectedQuality);
+            }
+            finally
+            {
+                _isSyncingOptions = false;
+            }
+
+            UpdateRegenerateButtonLabel();
+        }
+
+        public void RefreshQualityDropDown()
+        {
+            if (_qualityDropDown == null) return;
+            _isSyncingOptions = true;
+            try
+            {
+                _qualityDropDown.DataStore = new List<string>(_viewModel.AvailableQualityLabels);
+                SetSelectedQuality();
+            }
+            finally
+            {
+                _isSyncingOptions = false;
+            }
+        }
+
+        private static int IndexOf(IReadOnlyList<QualityLevel> qualities, QualityLevel quality)
+        {
+            for (int i = 0; i < qualities.Count; i++)
+            {
+                if (qualities[i] == quality) return i;
+            }
+            return -1;
+        }
+
         public void RefreshModelDropDown()
         {
             if (_modelDropDown == null) return;
@@ -266,8 +315,10 @@ namespace obviVel.Rhino.UI.Controls
         public void UpdateRegenerateButtonLabel()
         {
             if (_btnRegenerate == null) return;
+            // While a regenerate/upscale/inpaint runs, the button cancels it.
             string label = Localization.Get("Regenerate");
-            _btnRegenerate.Text = label + _viewModel.EstimatedCreditsLabel;
+            Console.WriteLine($"DBG regen {_btnRegenerate.Width} parent {_btnRegenerate.Parent?.GetType().Name} {_btnRegenerate.Parent?.Width} status {_statusLabel?.Width} {_statusLabel?.Parent?.GetType().Name}");
+            _btnRegenerate.Text = _viewModel.IsProcessing ? Localization.Get("Cancel") : label + _viewModel.EstimatedCreditsLabel;
         }
 
         public void UpdateInpaintButtonLabel()
@@ -604,7 +655,13 @@ namespace obviVel.Rhino.UI.Controls
                 TextColor = Colors.White,
                 Radius = 6
             };
-            _btnRegenerate.Click += (s, e) => { _viewModel.RegenerateCommand.Execute(null); };
+            _btnRegenerate.Click += (s, e) =>
+            {
+                if (_viewModel.IsProcessing)
+                    _viewModel.CancelCommand.Execute(null);
+                else
+                    _viewModel.RegenerateCommand.Execute(null);
+            };
             UpdateRegenerateButtonLabel();
             return _btnRegenerate;
         }
@@ -712,6 +769,19 @@ namespace obviVel.Rhino.UI.Controls
 
             var content = new DynamicLayout { Spacing = new Size(5, 5), Padding = new Padding(10, 5) };
             content.AddRow(CreateOptionRow(Localization.Get("Model"), _modelDropDown, labelTextColor));
+
+            _qualityDropDown = new DropDown();
+            _qualityDropDown.SelectedIndexChanged += (_, _) =>
+            {
+                if (_isSyncingOptions) return;
+                int idx = _qualityDropDown.SelectedIndex;
+                if (idx >= 0 && idx < _viewModel.AvailableQualities.Count)
+                {
+                    _viewModel.SelectedQuality = _viewModel.AvailableQualities[idx];
+                }
+            };
+            RefreshQualityDropDown();
+            content.AddRow(CreateOptionRow(Localization.Get("Quality"), _qualityDropDown, labelTextColor));
 
             return new Expander
             {
