@@ -11,6 +11,7 @@ public abstract class Window : Panel
     internal static readonly List<Window> OpenWindows = [];
     private Av.Window? _centreOn;
     private bool _locationSet;
+    private Point _lastLocation;
 
     // Eto windows size to their content until a size is given.
     internal Window()
@@ -24,6 +25,8 @@ public abstract class Window : Panel
             Avalonia.Input.KeyboardNavigationHandler.GetNext(NativeWindow, Avalonia.Input.NavigationDirection.Next)?.Focus();
         };
         NativeWindow.Closing += (_, e) => Closing?.Invoke(this, e);
+        // Eto still reports where a closed window was (Avalonia forgets it on close).
+        NativeWindow.PositionChanged += (_, e) => _lastLocation = new(e.Point.X, e.Point.Y);
         NativeWindow.Closed += (_, _) =>
         {
             OpenWindows.Remove(this);
@@ -67,10 +70,11 @@ public abstract class Window : Panel
 
     public Point Location
     {
-        get => new(NativeWindow.Position.X, NativeWindow.Position.Y);
+        get => OpenWindows.Contains(this) ? new(NativeWindow.Position.X, NativeWindow.Position.Y) : _lastLocation;
         set
         {
             _locationSet = true;
+            _lastLocation = value;
             NativeWindow.Position = new Avalonia.PixelPoint(value.X, value.Y);
         }
     }

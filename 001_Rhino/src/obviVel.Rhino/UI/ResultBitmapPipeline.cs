@@ -5,6 +5,8 @@ using obviVel.Core.Services;
 using Eto.Drawing;
 using RhinoApp = Rhino.RhinoApp;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("obviVel.Tests")]
+
 namespace obviVel.Rhino.UI;
 
 /// <summary>

@@ -317,7 +317,6 @@ namespace obviVel.Rhino.UI.Controls
             if (_btnRegenerate == null) return;
             // While a regenerate/upscale/inpaint runs, the button cancels it.
             string label = Localization.Get("Regenerate");
-            Console.WriteLine($"DBG regen {_btnRegenerate.Width} parent {_btnRegenerate.Parent?.GetType().Name} {_btnRegenerate.Parent?.Width} status {_statusLabel?.Width} {_statusLabel?.Parent?.GetType().Name}");
             _btnRegenerate.Text = _viewModel.IsProcessing ? Localization.Get("Cancel") : label + _viewModel.EstimatedCreditsLabel;
         }
 
