@@ -59,7 +59,7 @@ public sealed class AccountTests(BackendFixture backend)
     }
 
     [Fact]
-    public async Task RenderWhileLoggedOutAsksForLogin()
+    public async Task RenderOrQueueWhileLoggedOutAsksForLogin()
     {
         using var session = new AccountSession(backend);
         using var panel = session.Panel();
@@ -67,9 +67,11 @@ public sealed class AccountTests(BackendFixture backend)
         panel.LoginRequested += () => asked++;
 
         await panel.RenderCommand.ExecuteAsync(null);
-
         Assert.Equal((1, "LoginRequired"), (asked, panel.StatusText));
         Assert.False(panel.IsRendering);
+
+        await panel.AddToQueueCommand.ExecuteAsync(null);
+        Assert.Equal((2, "LoginRequired"), (asked, panel.StatusText));
     }
 
     [Fact]

@@ -196,7 +196,21 @@ public abstract class Control : Widget
 
     public void Invalidate() => Native.InvalidateVisual();
 
-    public virtual void Focus() => Native.Focus();
+    // As in Eto, a control that is not shown yet takes the focus once it is.
+    public virtual void Focus()
+    {
+        if (Native.IsAttachedToVisualTree())
+        {
+            Native.Focus();
+            return;
+        }
+        void OnAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
+        {
+            Native.AttachedToVisualTree -= OnAttached;
+            Native.Focus();
+        }
+        Native.AttachedToVisualTree += OnAttached;
+    }
 
     protected virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
 

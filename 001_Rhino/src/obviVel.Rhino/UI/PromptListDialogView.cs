@@ -76,7 +76,7 @@ public sealed class PromptListDialogView : Dialog<string>
 
     private Control BuildRow(PromptPresetItemViewModel item)
     {
-        var applyButton = new Button { Text = Localization.Get("Apply"), Height = 26, Width = 70 };
+        var applyButton = new Button { Text = Localization.Get("Apply"), Height = 28, Width = 70 };
         applyButton.Click += (_, _) =>
         {
             _viewModel.SelectedPreset = item;

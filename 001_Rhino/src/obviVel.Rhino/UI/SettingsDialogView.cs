@@ -339,6 +339,12 @@ namespace obviVel.Rhino.UI
                 TextColor = Colors.DimGray,
             };
             promptLabel.MouseDoubleClick += (_, _) => OpenEditDialog(section, item);
+            // The row shows what a rename or the Edit Prompt dialog saved.
+            item.PropertyChanged += (_, _) =>
+            {
+                labelBox.Text = item.Label;
+                promptLabel.Text = item.PromptText;
+            };
 
             var deleteBtn = RoundedButton.CreateIconButton("trash", Localization.Get("Delete"), 22, 22, 6);
             deleteBtn.Click += async (_, _) =>

@@ -568,6 +568,9 @@ namespace obviVel.Core.ViewModels
 
             try
             {
+                // Queued renders are charged to the account: signing in comes first.
+                if (!await _authService.EnsureAuthenticatedAsync())
+                    throw new UnauthorizedAccessException();
                 var request = BuildRenderRequest();
                 var intake = new QueueIntakeRequest(
                     request,
