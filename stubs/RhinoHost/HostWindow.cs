@@ -33,7 +33,7 @@ public sealed class HostWindow : Form
         ClientSize = new Size(1400, 900);
         _dock = new Panel
         {
-            Width = 420,
+            Width = 480,
             Content = new StackLayout
             {
                 Orientation = Orientation.Vertical,

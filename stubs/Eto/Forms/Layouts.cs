@@ -357,6 +357,12 @@ public class Scrollable : Panel
         native.Child = _scroll;
         native.BorderBrush = AvMedia.Brushes.Gray;
         Border = BorderType.Line;
+        // As on Eto's platforms, a shown vertical scroll bar takes room of its own beside the content instead of covering it.
+        _scroll.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Av.ScrollViewer.ExtentProperty || e.Property == Av.ScrollViewer.ViewportProperty)
+                _scroll.Padding = new Avalonia.Thickness(0, 0, _scroll.Extent.Height > _scroll.Viewport.Height + 0.5 ? 12 : 0, 0);
+        };
     }
 
     public BorderType Border

@@ -165,6 +165,11 @@ public class Dialog : Window
     public Dialog()
     {
         Resizable = false;
+        // Escape closes a dialog that has no abort button, as the title bar's close button would: there is none without a window manager.
+        NativeWindow.KeyDown += (_, e) =>
+        {
+            if (e.Key == Avalonia.Input.Key.Escape && _abortButton == null && OpenWindows.Contains(this)) Close();
+        };
     }
 
     // Enter clicks the default button, Escape the abort button.
