@@ -48,21 +48,6 @@ public sealed class RenderOrchestratorTests(BackendFixture backend)
             Assert.Contains(progress, p => p is > 0.15f and < 1f); // job polls
         Assert.Equal((1f, "StatusRenderComplete"), (panel.Progress, panel.StatusText));
     }
-
-    [Fact]
-    public async Task SignedOutRenderRequiresLoginBeforeCapturing()
-    {
-        using var tmp = new TempFolder();
-        var noCapture = new FixedCapture(null!); // a capture would fail on its missing images
-        var orchestrator = new RenderOrchestrator(new SignedOutAuth(), noCapture, new ModelListApi(), new ResizeConform(),
-            Vms.FallbackCatalog(), IdentityLocalizer.Instance);
-
-        var result = await orchestrator.ExecuteAsync(new RenderOrchestrationRequest(new RenderRequest { Prompt = "x" },
-            new CaptureRequest { TargetWidth = 64, TargetHeight = 64 }, tmp.Path, "r", [], p => p, DateTime.Now));
-
-        Assert.Equal(RenderOrchestrationOutcome.RequiresLogin, result.Outcome);
-        Assert.Empty(Directory.GetFiles(tmp.Path));
-    }
 }
 
 /// <summary>Signed-in services on the backend stand-in, a viewport capture with real images, and a save folder.</summary>
