@@ -12,8 +12,8 @@ public sealed class ApiError(int status, string detail) : Exception(detail)
 public sealed class BackendOptions
 {
     public List<(string Email, string Password)> Accounts { get; } = new();
-    public int AccessLifetimeSeconds { get; set; } = 900;
-    public int RefreshLifetimeSeconds { get; set; } = 30 * 24 * 3600;
+    public int AccessLifetimeSeconds { get; } = 900;
+    public int RefreshLifetimeSeconds { get; } = 30 * 24 * 3600;
     public int JobPolls { get; set; } = 4;
 
     // Takes the stand-in's own options out of args and leaves the rest (e.g. --urls) for ASP.NET Core.
@@ -32,8 +32,6 @@ public sealed class BackendOptions
                         options.AddAccount(line);
                     i++;
                     break;
-                case "--access-lifetime": options.AccessLifetimeSeconds = int.Parse(value); i++; break;
-                case "--refresh-lifetime": options.RefreshLifetimeSeconds = int.Parse(value); i++; break;
                 case "--job-polls": options.JobPolls = Math.Max(1, int.Parse(value)); i++; break;
                 default: left.Add(args[i]); break;
             }

@@ -3,10 +3,7 @@ namespace Rhino.Commands;
 
 public enum Result
 {
-    Success = 0,
-    Cancel = 1,
-    Nothing = 2,
-    Failure = 3
+    Success = 0
 }
 
 public enum RunMode

@@ -3,9 +3,7 @@ namespace Rhino.Input
 {
     public enum GetResult
     {
-        NoResult = 0,
         Cancel = 1,
-        Nothing = 2,
         Point = 5
     }
 }

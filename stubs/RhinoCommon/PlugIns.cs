@@ -3,8 +3,6 @@ namespace Rhino.PlugIns;
 
 public enum LoadReturnCode
 {
-    ErrorNoDialog = -1,
-    ErrorShowDialog = 0,
     Success = 1
 }
 

@@ -61,7 +61,7 @@ internal sealed class Scene
             _ => throw new FormatException($"unknown kind '{kind}'")
         };
         var color = values.TryGetValue("color", out var c) ? ColorTranslator.FromHtml(c) : Color.Gray;
-        Objects.Add(new RhinoObject(Objects.Count, name, color, mesh));
+        Objects.Add(new RhinoObject(Objects.Count, color, mesh));
     }
 
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

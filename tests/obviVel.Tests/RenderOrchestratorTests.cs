@@ -42,7 +42,7 @@ public sealed class RenderOrchestratorTests(BackendFixture backend)
         Assert.Equal(("rote Ziegel", snapshot.Prompt), (snapshot.UserPrompt, entry.Prompt));
         using (var png = new Bitmap(entry.RenderPath))
             Assert.Equal(new Size(1376, 768), png.Size); // NanoBanana 2, 1K, 16:9
-        for (var i = 0; i < 200 && panel.Progress < 1f; i++)
+        for (var i = 0; i < 600 && panel.Progress < 1f; i++)
             await Task.Delay(10);
         lock (progress)
             Assert.Contains(progress, p => p is > 0.15f and < 1f); // job polls

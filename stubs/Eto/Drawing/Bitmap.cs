@@ -14,7 +14,6 @@ public abstract class Image : Widget
 
     internal SD.Bitmap Native { get; }
 
-    public Size Size => new(Native.Width, Native.Height);
     public int Width => Native.Width;
     public int Height => Native.Height;
 
@@ -50,13 +49,8 @@ public class Bitmap : Image
     {
     }
 
-    public Bitmap(Image image, int? width = null, int? height = null, ImageInterpolation interpolation = ImageInterpolation.Default)
-        : base(width == null && height == null ? CopyPixels(image.Native) : Scale(image.Native, width ?? image.Width, height ?? image.Height, interpolation))
-    {
-    }
-
-    internal Bitmap(SD.Bitmap native)
-        : base(native)
+    public Bitmap(Image image)
+        : base(CopyPixels(image.Native))
     {
     }
 
@@ -98,15 +92,6 @@ public class Bitmap : Image
             copy.UnlockBits(to);
         }
         return copy;
-    }
-
-    private static SD.Bitmap Scale(SD.Bitmap source, int width, int height, ImageInterpolation interpolation)
-    {
-        var scaled = new SD.Bitmap(width, height, SDI.PixelFormat.Format32bppArgb);
-        using var g = SD.Graphics.FromImage(scaled);
-        g.InterpolationMode = Graphics.ToSD(interpolation);
-        g.DrawImage(source, new SD.Rectangle(0, 0, width, height));
-        return scaled;
     }
 }
 

@@ -12,21 +12,17 @@ public class Font : Widget
         Native = new SD.Font(family.Native, size, ToSD(style), SD.GraphicsUnit.Point);
     }
 
-    public Font(string family, float size, FontStyle style = FontStyle.None, FontDecoration decoration = FontDecoration.None)
+    public Font(string family, float size, FontStyle style = FontStyle.None)
     {
         Native = new SD.Font(family, size, ToSD(style), SD.GraphicsUnit.Point);
     }
 
-    public Font(SystemFont systemFont, float? size = null, FontDecoration decoration = FontDecoration.None)
+    public Font(SystemFont systemFont, float? size = null)
     {
         Native = new SD.Font(SD.FontFamily.GenericSansSerif, size ?? DefaultSystemSize, SD.FontStyle.Regular, SD.GraphicsUnit.Point);
     }
 
     internal SD.Font Native { get; }
-
-    public float Size => Native.SizeInPoints;
-    public string FamilyName => Native.FontFamily.Name;
-    public FontStyle FontStyle => Native.Bold ? FontStyle.Bold : FontStyle.None;
 
     // Line spacing in pixels at 96 dpi.
     public float LineHeight => Native.GetHeight(96f);

@@ -8,7 +8,6 @@ namespace Rhino.Display;
 
 public enum DefinedViewportProjection
 {
-    None = 0,
     Top = 1,
     Bottom = 2,
     Left = 3,
@@ -16,8 +15,7 @@ public enum DefinedViewportProjection
     Front = 5,
     Back = 6,
     Perspective = 7,
-    TwoPointPerspective = 8,
-    ParallelReflected = 9
+    TwoPointPerspective = 8
 }
 
 public sealed class RhinoViewport

@@ -6,10 +6,9 @@ namespace Rhino.DocObjects;
 
 public sealed class RhinoObject
 {
-    internal RhinoObject(int index, string name, Color color, Mesh mesh)
+    internal RhinoObject(int index, Color color, Mesh mesh)
     {
         Index = index;
-        Name = name;
         Color = color;
         Mesh = mesh;
     }
@@ -17,7 +16,6 @@ public sealed class RhinoObject
     public Guid Id { get; } = Guid.NewGuid();
 
     internal int Index { get; }
-    internal string Name { get; }
     internal Color Color { get; }
     internal Mesh Mesh { get; }
     internal bool IsSelected { get; set; }

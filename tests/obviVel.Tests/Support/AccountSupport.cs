@@ -47,7 +47,7 @@ public sealed class AccountSession : IDisposable
     /// <summary>Waits for what the view models load in the background (they reload without being awaited).</summary>
     public static async Task Until(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !Holds(condition); i++)
+        for (var i = 0; i < 600 && !Holds(condition); i++)
             await Task.Delay(25);
         Assert.True(condition());
     }

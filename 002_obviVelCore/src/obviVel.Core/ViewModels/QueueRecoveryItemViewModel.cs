@@ -19,7 +19,7 @@ public class QueueRecoveryItemViewModel : ViewModelBase
         ItemId = failure.RecoverableItemId ?? Guid.Empty;
         Name = failure.Name;
         Reason = failure.Reason;
-        RecoverCommand = new AsyncRelayCommand(RecoverAsync, () => _status is QueueRecoveryStatus.Pending or QueueRecoveryStatus.Failed or QueueRecoveryStatus.Error);
+        RecoverCommand = new AsyncRelayCommand(RecoverAsync, () => _status is QueueRecoveryStatus.Pending or QueueRecoveryStatus.Error);
     }
 
     public Guid ItemId { get; }

@@ -228,7 +228,7 @@ namespace obviVel.Rhino.UI.Controls
             _isSyncingOptions = true;
             try
             {
-                _qualityDropDown.SelectedIndex = IndexOf(_viewModel.AvailableQualities, _viewModel.SelectedQuality);
+                _qualityDropDown.SelectedIndex = _viewModel.AvailableQualities.ToList().IndexOf(_viewModel.SelectedQuality);
             }
             finally
             {
@@ -251,15 +251,6 @@ namespace obviVel.Rhino.UI.Controls
             {
                 _isSyncingOptions = false;
             }
-        }
-
-        private static int IndexOf(IReadOnlyList<QualityLevel> qualities, QualityLevel quality)
-        {
-            for (int i = 0; i < qualities.Count; i++)
-            {
-                if (qualities[i] == quality) return i;
-            }
-            return -1;
         }
 
         public void RefreshModelDropDown()
