@@ -85,8 +85,7 @@ public sealed class PresetTests(BackendFixture backend)
         await AccountSession.Until(() => panel.Presets.SelectedStyle!.Label == "Neon night" && panel.Presets.StylePrompt == "neon lights, rain");
 
         Assert.True(await styles.DeleteAsync(neon));
-        await AccountSession.Until(() => panel.Presets.Styles.Count == 6);
-        Assert.Equal("Realism", panel.Presets.SelectedStyle!.Label);
+        await AccountSession.Until(() => panel.Presets.Styles.Count == 6 && panel.Presets.SelectedStyle?.Label == "Realism"); // not mid-refill
 
         Assert.True(await settings.Scenes.DeleteAsync(settings.Scenes.Items[0]));
         await settings.ResetStylePresetsAsync();
