@@ -6,6 +6,10 @@ using Rhino;
 using Rhino.ApplicationSettings;
 using RhinoHost;
 
+// As on Rhino's desktop, the user's Documents and settings folders exist (else .NET gives "" and files land in the working directory).
+foreach (var folder in new[] { Environment.SpecialFolder.MyDocuments, Environment.SpecialFolder.ApplicationData })
+    Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create);
+
 var app = new Application();
 AppearanceSettings.LanguageIdentifier = CultureInfo.CurrentUICulture.LCID;
 
