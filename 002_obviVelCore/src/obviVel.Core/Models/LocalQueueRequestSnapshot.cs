@@ -32,4 +32,23 @@ public class LocalQueueRequestSnapshot
 
     /// <summary>"1:1", "16:9", ... (<see cref="AspectRatioExtensions.ToAspectRatioString"/>).</summary>
     public string AspectRatio { get; set; } = "1:1";
+
+    /// <summary>The render this snapshot describes, without its images.</summary>
+    public RenderRequest ToRenderRequest() => new()
+    {
+        Model = Model,
+        Prompt = Prompt,
+        UserPrompt = UserPrompt,
+        StylePrompt = StylePrompt,
+        ScenePrompt = ScenePrompt,
+        ReferenceStyleDescription = ReferenceStyleDescription,
+        Quality = QualityLevel,
+        AspectRatio = Enum.GetValues<Models.AspectRatio>().FirstOrDefault(a => a.ToAspectRatioString() == AspectRatio),
+        UseEdges = UseEdges,
+        UseDepth = UseDepth,
+        UseIdPass = UseIdPass,
+        EnableTranslation = EnableTranslation,
+        ReferenceImageCount = ReferenceImageKeys.Count,
+        GeometryControlImageCount = new[] { UseEdges, UseDepth, UseIdPass }.Count(used => used),
+    };
 }

@@ -135,25 +135,12 @@ public class QueueListViewModel : ViewModelBase
             {
                 Name = name,
                 RequestSnapshot = snapshot,
-                CreditsEstimated = snapshot is null ? null : EstimateCredits(snapshot),
+                CreditsEstimated = snapshot is null ? null : Catalog.EstimateRenderCredits(snapshot.ToRenderRequest()),
             });
             item.Apply(updated);
             NotifySelectionChanged();
         });
     }
-
-    private decimal? EstimateCredits(LocalQueueRequestSnapshot snapshot) =>
-        Catalog.EstimateRenderCredits(new RenderRequest
-        {
-            Model = snapshot.Model,
-            Quality = snapshot.QualityLevel,
-            UserPrompt = snapshot.UserPrompt,
-            EnableTranslation = snapshot.EnableTranslation,
-            UseEdges = snapshot.UseEdges,
-            UseDepth = snapshot.UseDepth,
-            UseIdPass = snapshot.UseIdPass,
-            ReferenceImageCount = snapshot.ReferenceImageKeys.Count,
-        });
 
     private async Task RefreshAsync()
     {
