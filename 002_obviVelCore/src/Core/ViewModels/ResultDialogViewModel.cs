@@ -934,14 +934,14 @@ namespace obviVel.Core.ViewModels
             {
                 if (ct.IsCancellationRequested) return;
                 Progress = Math.Clamp(progress.Progress, 0, 100) / 100f;
-                StatusText = FormatJobStatus(prefixKey, progress);
+                StatusText = FormatJobStatus(_localizer, prefixKey, progress);
             });
 
-        private string FormatJobStatus(string prefixKey, RenderJobProgress progress)
+        internal static string FormatJobStatus(ILocalizer localizer, string prefixKey, RenderJobProgress progress)
         {
-            var prefix = _localizer.Get(prefixKey);
+            var prefix = localizer.Get(prefixKey);
             if (!string.IsNullOrWhiteSpace(progress.StatusText))
-                return _localizer.Get("JobStatusFormat", prefix, progress.StatusText);
+                return localizer.Get("JobStatusFormat", prefix, progress.StatusText);
 
             var localizedStatusKey = progress.Status.ToLowerInvariant() switch
             {
@@ -955,7 +955,7 @@ namespace obviVel.Core.ViewModels
 
             return localizedStatusKey == null
                 ? prefix
-                : _localizer.Get("JobStatusFormat", prefix, _localizer.Get(localizedStatusKey));
+                : localizer.Get("JobStatusFormat", prefix, localizer.Get(localizedStatusKey));
         }
 
         private void CacheSnapshotCounts(RegenerateSnapshot? snapshot)

@@ -1,5 +1,6 @@
 using obviVel.Core.Models;
 using obviVel.Core.Services.Api;
+using obviVel.Core.ViewModels;
 
 namespace obviVel.Core.Services;
 
@@ -75,7 +76,7 @@ public sealed class RenderOrchestrator : IRenderOrchestrator
         progress?.Report(new RenderProgress(SubmitFraction, _localizer.Get("JobPrefixRendering")));
         var jobProgress = new ForwardingProgress<RenderJobProgress>(p => progress?.Report(new RenderProgress(
             SubmitFraction + JobSpan * Math.Clamp(p.Progress, 0, 100) / 100.0,
-            FormatJobStatus(p))));
+            ResultDialogViewModel.FormatJobStatus(_localizer, "JobPrefixRendering", p))));
         var response = await _api.GenerateImageAsync(render, jobProgress, cancellationToken);
 
         var metadata = await _writer.SaveAsync(
@@ -92,22 +93,6 @@ public sealed class RenderOrchestrator : IRenderOrchestrator
 
         progress?.Report(new RenderProgress(1.0, _localizer.Get("StatusRenderComplete")));
         return new RenderOrchestrationResult(metadata, RenderOrchestrationOutcome.Completed);
-    }
-
-    private string FormatJobStatus(RenderJobProgress progress)
-    {
-        var prefix = _localizer.Get("JobPrefixRendering");
-        if (!string.IsNullOrWhiteSpace(progress.StatusText))
-            return _localizer.Get("JobStatusFormat", prefix, progress.StatusText);
-
-        var statusKey = progress.Status.ToLowerInvariant() switch
-        {
-            "queued" => "JobStatusQueued",
-            "running" => "JobStatusRunning",
-            "succeeded" => "JobStatusCompleted",
-            _ => null
-        };
-        return statusKey == null ? prefix : _localizer.Get("JobStatusFormat", prefix, _localizer.Get(statusKey));
     }
 
     private sealed class ForwardingProgress<T> : IProgress<T>
