@@ -114,7 +114,6 @@ public sealed class RhinoApiSettings : IApiSettings
         _settings.SetString("RefreshToken", RefreshToken == null ? "" : AesStringCipher.Encrypt(RefreshToken, TokenKey));
         _settings.SetString("AccessTokenExpiry", AccessTokenExpiry.ToString("o", CultureInfo.InvariantCulture));
         _settings.SetString("RefreshTokenExpiry", RefreshTokenExpiry.ToString("o", CultureInfo.InvariantCulture));
-        Save();
     }
 
     private static string? ReadToken(ISettingsService settings, string key)
