@@ -246,7 +246,8 @@ public abstract class Control : Widget
 
     private void RaiseMouse(RoutedEventArgs e, Avalonia.Point position, MouseButtons buttons, SizeF delta, Action<MouseEventArgs> raise)
     {
-        if (ReferenceEquals(e, _consumed))
+        // A press in an open drop-down list bubbles up from the popup's own root, but in Eto it is not the owner's.
+        if (ReferenceEquals(e, _consumed) || (e.Source as Avalonia.Visual)?.GetVisualRoot() != Native.GetVisualRoot())
         {
             return;
         }
