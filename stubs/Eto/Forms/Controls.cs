@@ -64,7 +64,7 @@ public abstract class TextControl : CommonControl
         get => Native switch
         {
             Av.TextBox box => box.Text ?? "",
-            Av.ContentControl content => content.Content as string ?? "",
+            Av.ContentControl { Content: Av.TextBlock text } => text.Text ?? "",
             Av.Border { Child: Av.TextBlock text } => text.Text ?? "",
             _ => "",
         };
@@ -77,7 +77,8 @@ public abstract class TextControl : CommonControl
                     box.Text = value;
                     return;
                 case Av.ContentControl content:
-                    content.Content = value;
+                    // A TextBlock shows the text as it is: Avalonia's button templates read "_" in a string as an access key.
+                    content.Content = new Av.TextBlock { Text = value };
                     break;
                 case Av.Border { Child: Av.TextBlock text }:
                     text.Text = value;
