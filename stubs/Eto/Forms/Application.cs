@@ -1,4 +1,5 @@
 // Stand-in for Eto.Forms Application, UITimer, Clipboard, Screen and Cursors: the Avalonia dispatcher, timers, clipboard and screens.
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
@@ -16,6 +17,7 @@ public class Application : Widget
         Instance = this;
         if (Avalonia.Application.Current == null)
         {
+            CreateX11Atoms();
             AppBuilder.Configure<AvaloniaApp>().UsePlatformDetect().SetupWithoutStarting();
         }
     }
@@ -46,6 +48,32 @@ public class Application : Widget
         _quit.Cancel();
         Dispatcher.UIThread.Post(() => { });
     }
+
+    // Avalonia only looks up the X atoms it uses (CLIPBOARD, WM_DELETE_WINDOW, ...), and a fresh X server such as
+    // xvfb-run's has not made them yet: make them first, on a connection kept open so that the server keeps them.
+    private static void CreateX11Atoms()
+    {
+        if (!OperatingSystem.IsLinux() || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            return;
+        }
+        var display = XOpenDisplay(IntPtr.Zero);
+        if (display == IntPtr.Zero)
+        {
+            return;
+        }
+        var atoms = typeof(X11PlatformOptions).Assembly.GetType("Avalonia.X11.X11Atoms");
+        foreach (var field in atoms?.GetFields().Where(f => f.FieldType == typeof(IntPtr)) ?? [])
+        {
+            XInternAtom(display, field.Name, false);
+        }
+    }
+
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(IntPtr name);
+
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
 
     private sealed class AvaloniaApp : Avalonia.Application
     {
