@@ -289,7 +289,7 @@ public class QueueListDialogView : Dialog<bool>
         }
         else if (column == Localization.Get("Prompt"))
         {
-            var prompt = PromptInputDialog.Show(this, "Edit Prompt", Localization.Get("Prompt"), item.PromptPreview);
+            var prompt = PromptInputDialog.Show(this, "Edit Prompt", Localization.Get("Prompt"), item.UserPrompt);
             if (prompt == null) return;
             _ = _viewModel.UpdateAsync(item, prompt: prompt);
         }
