@@ -245,6 +245,7 @@ namespace obviVel.Rhino.UI
             {
                 ResetBitmapBuffers();
                 await LoadAndDisplayBitmapsAsync();
+                ProcessImageAsync();
             });
         }
 
