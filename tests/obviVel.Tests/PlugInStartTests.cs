@@ -14,7 +14,11 @@ public class PlugInStartTests(EtoUiFixture ui)
     [Fact]
     public void HostLoadsPlugInAndObviVelCommandDocksMainPanel()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("obvivel-cfg").FullName);
+        var config = Directory.CreateTempSubdirectory("obvivel-cfg").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        // Safe Frame was left on last time: the panel hands it to the new document as it shows it.
+        Directory.CreateDirectory(Path.Combine(config, "obviVel-rhinohost"));
+        File.WriteAllText(Path.Combine(config, "obviVel-rhinohost", "obviVel.Rhino.settings.json"), """{"UseSafeFrame": "true"}""");
         var scene = Path.Combine(AppContext.BaseDirectory, "example.scene");
 
         var docked = ui.Run(() =>
@@ -24,12 +28,14 @@ public class PlugInStartTests(EtoUiFixture ui)
             var plugIn = PlugInLoader.Load(typeof(ObviVelPlugIn).Assembly);
             window.Execute("obviVel");
             var panels = Descendants(window).OfType<MainPanelView>().ToList();
+            var safeFrame = RhinoDoc.ActiveDoc!.RenderSettings.SafeFrame.Enabled;
             PlugInLoader.Shutdown(plugIn);
             window.Close();
-            return panels;
+            return (panels, safeFrame);
         });
 
-        Assert.Single(docked);
+        Assert.Single(docked.panels);
+        Assert.True(docked.safeFrame);
     }
 
     private static IEnumerable<Control> Descendants(Control control)

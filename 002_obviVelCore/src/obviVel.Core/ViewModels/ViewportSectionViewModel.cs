@@ -39,6 +39,8 @@ public class ViewportSectionViewModel : ViewModelBase
         _selectedDisplayMode = settings.GetString(DisplayModeSettingsKey, DefaultDisplayModeName);
         _useSafeFrame = renderSettings.GetSafeFrameEnabled() ||
                         settings.GetBool(UseSafeFrameSettingsKey, false);
+        if (_useSafeFrame)
+            _renderSettings.SetSafeFrameEnabled(true);
 
         RefreshViewportsCommand = new RelayCommand(OnRefreshViewports);
 
