@@ -1,6 +1,7 @@
 using obviVel.Core.Models;
 using obviVel.Core.Services;
 using obviVel.Core.ViewModels;
+using obviVel.Rhino.Services;
 using obviVel.Tests.Support;
 using Xunit;
 
@@ -35,6 +36,29 @@ public sealed class AccountTests(BackendFixture backend)
 
         Assert.Equal((false, (decimal?)null, (string?)null), (panel.IsLoggedIn, panel.CreditBalance, session.Api.AccessToken));
         Assert.Equal(["Realism", "Watercolor", "Sketch", "Ink", "Oil", "Clay"], panel.Presets.Styles.Select(p => p.Label));
+    }
+
+    [Fact]
+    public void SessionIsKeptEncryptedUnderAKeyThatTheSettingsFileDoesNotHold()
+    {
+        var settings = new MemorySettings();
+        var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        using var keys = new TempFolder();
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(keys.Path, "this-user"));
+            RhinoApiSettings.Load(settings, seedDefaults: false).SetTokens("same-secret", "same-secret", 3600, 7200);
+            Assert.NotEqual(settings.GetString("AccessToken"), settings.GetString("RefreshToken"));
+            Assert.Equal("same-secret", RhinoApiSettings.Load(settings, seedDefaults: false).AccessToken);
+
+            // The same settings read by the same user and machine names, without the key file that wrote them.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(keys.Path, "elsewhere"));
+            Assert.Null(RhinoApiSettings.Load(settings, seedDefaults: false).AccessToken);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        }
     }
 
     [Fact]

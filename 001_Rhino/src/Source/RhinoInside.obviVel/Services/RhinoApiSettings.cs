@@ -8,12 +8,14 @@ namespace obviVel.Rhino.Services;
 
 /// <summary>
 /// Backend addresses and the signed-in session, kept in the plug-in settings.
-/// Tokens are stored AES-encrypted with a key bound to the user and machine.
+/// Tokens are stored AES-encrypted with a random key of the user's, kept in its own file outside
+/// the settings, so the settings file alone does not give them.
 /// </summary>
 public sealed class RhinoApiSettings : IApiSettings
 {
     private const string DefaultBaseUrl = "http://localhost:8000";
-    private static readonly byte[] TokenKey = SHA256.HashData(
+    // Reads tokens stored before the key file; nothing is written with it.
+    private static readonly byte[] LegacyTokenKey = SHA256.HashData(
         Encoding.UTF8.GetBytes($"obviVel.Rhino.Tokens|{Environment.UserName}|{Environment.MachineName}"));
 
     private readonly ISettingsService _settings;
@@ -110,8 +112,8 @@ public sealed class RhinoApiSettings : IApiSettings
 
     private void WriteSession()
     {
-        _settings.SetString("AccessToken", AccessToken == null ? "" : AesStringCipher.Encrypt(AccessToken, TokenKey));
-        _settings.SetString("RefreshToken", RefreshToken == null ? "" : AesStringCipher.Encrypt(RefreshToken, TokenKey));
+        _settings.SetString("AccessToken", AccessToken == null ? "" : AesStringCipher.Encrypt(AccessToken, TokenKey()));
+        _settings.SetString("RefreshToken", RefreshToken == null ? "" : AesStringCipher.Encrypt(RefreshToken, TokenKey()));
         _settings.SetString("AccessTokenExpiry", AccessTokenExpiry.ToString("o", CultureInfo.InvariantCulture));
         _settings.SetString("RefreshTokenExpiry", RefreshTokenExpiry.ToString("o", CultureInfo.InvariantCulture));
     }
@@ -123,13 +125,33 @@ public sealed class RhinoApiSettings : IApiSettings
             return null;
         try
         {
-            return AesStringCipher.Decrypt(stored, TokenKey);
+            return AesStringCipher.Decrypt(stored,
+                stored.StartsWith(AesStringCipher.AuthenticatedPrefix, StringComparison.Ordinal) ? TokenKey() : LegacyTokenKey);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
-            // Written on another machine or account: the session has to start over.
+            // Written on another machine or account, or with a key file since lost: the session has to start over.
             return null;
         }
+    }
+
+    // Made once per user in the local application data folder, readable by the owner only where the system has file modes.
+    private static byte[] TokenKey()
+    {
+        var path = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "obviVel", "token.key");
+        if (File.Exists(path))
+            return File.ReadAllBytes(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var key = RandomNumberGenerator.GetBytes(32);
+        using var file = new FileStream(path, new FileStreamOptions
+        {
+            Mode = FileMode.CreateNew,
+            Access = FileAccess.Write,
+            UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite,
+        });
+        file.Write(key);
+        return key;
     }
 
     private static DateTime ReadDate(ISettingsService settings, string key)
