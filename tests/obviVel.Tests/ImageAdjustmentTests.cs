@@ -32,6 +32,8 @@ public class ImageAdjustmentTests
 
         var grey = Apply(Pixels((200, 40, 40)), 1, new() { Saturation = -100 });
         Assert.True(grey[0] == grey[1] && grey[1] == grey[2]);
+        var curvedGrey = Apply(Pixels((200, 40, 40)), 1, new() { Saturation = -100, CurveEnabled = true, Midtones = 50 });
+        Assert.True(curvedGrey[0] > grey[0] + 20); // the curve's lift stays under the desaturation
 
         var warm = Apply(Pixels((100, 100, 100)), 1, new() { Temperature = 100 });
         Assert.True(warm[2] > 100 && warm[0] < 100);

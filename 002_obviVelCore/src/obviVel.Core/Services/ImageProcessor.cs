@@ -68,6 +68,7 @@ public class ImageProcessor : IImageProcessor
                     r *= curveRatio;
                     g *= curveRatio;
                     b *= curveRatio;
+                    lum *= curveRatio; // vibrance and saturation blend toward the curved tone
                 }
 
                 if (p.Vibrance != 0f)
