@@ -128,6 +128,24 @@ public sealed class ResultWindowTests(BackendFixture backend)
     }
 
     [Fact]
+    public async Task LoadingAResultOfAnotherQualityShowsItsPrice()
+    {
+        await using var kit = await RenderKit.SignedInAsync(backend);
+        var vm = await ResultWindowAsync(kit, new RecordingInpaintImages());
+        var first = vm.EstimatedCreditsLabel;
+        string? shown = null;
+        vm.PropertyChanged += (_, e) => shown = e.PropertyName == nameof(vm.EstimatedCreditsLabel) ? vm.EstimatedCreditsLabel : shown;
+
+        var high = RegenerateSnapshot.From(FirstRender, []);
+        high.Quality = QualityLevel.High;
+        vm.Metadata = new RenderingMetadata { RenderPath = "/r/b.png", Prompt = "brick house", Payload = high.Serialize() };
+
+        Assert.Equal(QualityLevel.High, vm.SelectedQuality);
+        Assert.Equal(vm.EstimatedCreditsLabel, shown);
+        Assert.NotEqual(first, shown);
+    }
+
+    [Fact]
     public void PagingABatchResetsTheAdjustments()
     {
         var vm = Vms.Result(Vms.FallbackCatalog());

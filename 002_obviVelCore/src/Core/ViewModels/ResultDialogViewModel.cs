@@ -487,6 +487,7 @@ namespace obviVel.Core.ViewModels
         {
             _selectedQuality = value;
             OnPropertyChanged(nameof(SelectedQuality));
+            OnPropertyChanged(nameof(EstimatedCreditsLabel));
             OnPropertyChanged(nameof(InpaintCreditsLabel));
         }
 
