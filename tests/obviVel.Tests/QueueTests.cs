@@ -71,6 +71,8 @@ public sealed class QueueTests(BackendFixture backend)
         await list.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(["done", "pending"], list.Items.Select(i => i.Status));
         Assert.Equal([list.Items[1].Id], list.SelectedPendingIds);
+        await list.DeleteSelectedCommand.ExecuteAsync(null); // the refresh selected both: only the pending one goes
+        Assert.Equal(["done"], (await queue.ListAsync()).Items.Select(i => i.Status));
     }
 
     [Fact]

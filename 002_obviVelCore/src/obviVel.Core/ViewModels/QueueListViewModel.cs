@@ -191,7 +191,7 @@ public class QueueListViewModel : ViewModelBase
 
     private Task DeleteSelectedAsync() => RunBusyAsync(async () =>
     {
-        foreach (var item in Items.Where(i => i.IsSelected).ToList())
+        foreach (var item in Items.Where(i => i.IsSelected && i.IsPending).ToList())
         {
             await _queueService.DeleteAsync(item.Id);
             item.PropertyChanged -= OnItemPropertyChanged;
