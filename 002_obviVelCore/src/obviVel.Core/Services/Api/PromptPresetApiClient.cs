@@ -110,11 +110,19 @@ public sealed class PromptPresetApiClient : IPromptPresetService
             () =>
             {
                 var form = new MultipartFormDataContent();
-                foreach (var path in filePaths)
+                try
                 {
-                    var fileContent = new StreamContent(File.OpenRead(path));
-                    fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
-                    form.Add(fileContent, "files", Path.GetFileName(path));
+                    foreach (var path in filePaths)
+                    {
+                        var fileContent = new StreamContent(File.OpenRead(path));
+                        fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
+                        form.Add(fileContent, "files", Path.GetFileName(path));
+                    }
+                }
+                catch
+                {
+                    form.Dispose(); // closes the files opened so far
+                    throw;
                 }
 
                 return new HttpRequestMessage(HttpMethod.Post, _gateway.AbsoluteUrl("/prompt-presets/import"))
