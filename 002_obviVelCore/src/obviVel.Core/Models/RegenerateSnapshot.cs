@@ -65,6 +65,7 @@ public class RegenerateSnapshot
         UseIdPass = UseIdPass,
         EnableTranslation = EnableTranslation,
         ReferenceImageCount = ReferenceImagePaths.Count,
+        GeometryControlImageCount = new[] { UseEdges, UseDepth, UseIdPass }.Count(used => used),
     };
 
     public string Serialize() => JsonSerializer.Serialize(this, JsonOptions);
