@@ -120,6 +120,7 @@ namespace obviVel.Rhino.UI.Bindings
             Application.Instance.Invoke(() =>
             {
                 if (_disposed) return;
+                var wasApplying = IsApplying; // a handler's write-back may apply another property inside this one
                 IsApplying = true;
                 try
                 {
@@ -127,7 +128,7 @@ namespace obviVel.Rhino.UI.Bindings
                 }
                 finally
                 {
-                    IsApplying = false;
+                    IsApplying = wasApplying;
                 }
             });
         }
