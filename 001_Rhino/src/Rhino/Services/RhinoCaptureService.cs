@@ -350,9 +350,12 @@ public class RhinoCaptureService : ICaptureService
     private static Bitmap CaptureDepthWithShowZBuffer(RhinoView view, ImgSize targetSize)
     {
         var enabled = false;
+        var views = RhinoDoc.ActiveDoc.Views;
+        var previousView = views.ActiveView;
         try
         {
             RhinoApp.WriteLine("[obviVel][Depth] falling back to ShowZBuffer capture");
+            views.ActiveView = view; // the scripted command acts on the active view
             enabled = RhinoApp.RunScript("_ShowZBuffer", echo: false);
             if (!enabled) return null;
             using var _ = new HideViewportDecorationsScope(view.ActiveViewport);
@@ -371,6 +374,7 @@ public class RhinoCaptureService : ICaptureService
                 view.Redraw();
                 RhinoApp.Wait();
             }
+            views.ActiveView = previousView;
         }
     }
 
@@ -379,10 +383,13 @@ public class RhinoCaptureService : ICaptureService
         var path = Path.Combine(Path.GetTempPath(), "obviVel", "CaptureDiagnostics",
             $"depth-{Guid.NewGuid():N}.png");
         var enabled = false;
+        var views = RhinoDoc.ActiveDoc.Views;
+        var previousView = views.ActiveView;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             RhinoApp.WriteLine("[obviVel][Depth] falling back to ShowZBuffer ViewCaptureToFile");
+            views.ActiveView = view; // the scripted commands act on the active view
             enabled = RhinoApp.RunScript("_ShowZBuffer", echo: false);
             if (!enabled) return null;
             view.Redraw();
@@ -412,6 +419,7 @@ public class RhinoCaptureService : ICaptureService
                 view.Redraw();
                 RhinoApp.Wait();
             }
+            views.ActiveView = previousView;
             if (!IsCaptureDebugEnabled())
                 TryDeleteFile(path);
         }
