@@ -298,6 +298,8 @@ namespace obviVel.Rhino.UI
         /// </summary>
         private void RebuildItems(StylePresetSectionViewModel section, StackLayout layout)
         {
+            foreach (var old in layout.Items)
+                (old.Control?.Tag as Action)?.Invoke(); // the old row stops following its item
             layout.Items.Clear();
             foreach (var item in section.Items)
             {
@@ -339,12 +341,13 @@ namespace obviVel.Rhino.UI
                 TextColor = Colors.DimGray,
             };
             promptLabel.MouseDoubleClick += (_, _) => OpenEditDialog(section, item);
-            // The row shows what a rename or the Edit Prompt dialog saved.
-            item.PropertyChanged += (_, _) =>
+            // The row shows what a rename or the Edit Prompt dialog saved, until a rebuild replaces it.
+            PropertyChangedEventHandler showSaved = (_, _) =>
             {
                 labelBox.Text = item.Label;
                 promptLabel.Text = item.PromptText;
             };
+            item.PropertyChanged += showSaved;
 
             var deleteBtn = RoundedButton.CreateIconButton("trash", Localization.Get("Delete"), 22, 22, 6);
             deleteBtn.Click += async (_, _) =>
@@ -360,6 +363,7 @@ namespace obviVel.Rhino.UI
 
             var row = new Panel
             {
+                Tag = (Action)(() => item.PropertyChanged -= showSaved),
                 Padding = new Padding(2, 1, 2, 1),
                 Content = new StackLayout
                 {
