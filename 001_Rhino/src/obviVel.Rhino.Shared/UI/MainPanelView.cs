@@ -272,6 +272,7 @@ public class MainPanelView : Panel
             timer.Elapsed += (_, _) =>
             {
                 timer.Stop();
+                timer.Dispose();
                 if (IsDisposed) return;
                 if (_viewModel.StatusKind == MainPanelStatusKind.AddedToQueue)
                     _viewModel.SetReady();

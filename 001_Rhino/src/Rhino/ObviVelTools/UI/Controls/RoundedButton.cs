@@ -115,6 +115,7 @@ namespace obviVel.Rhino.UI.Controls
             {
                 if (SetVisualField(ref _bold, value))
                 {
+                    _cachedFont?.Dispose();
                     _cachedFont = null; // Invalidate cache
                     Invalidate();
                 }

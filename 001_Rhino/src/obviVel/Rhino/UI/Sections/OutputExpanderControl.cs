@@ -284,7 +284,7 @@ internal sealed class OutputExpanderControl : Panel
 
     private void OnChangeFolderClicked(object? sender, EventArgs e)
     {
-        var dialog = new SelectFolderDialog { Directory = _output.SaveFolder };
+        using var dialog = new SelectFolderDialog { Directory = _output.SaveFolder };
         if (dialog.ShowDialog(this) == DialogResult.Ok)
             _output.SaveFolder = dialog.Directory;
     }
