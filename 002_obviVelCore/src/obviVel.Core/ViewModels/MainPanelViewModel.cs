@@ -92,8 +92,7 @@ namespace obviVel.Core.ViewModels
             _selectedModel = _catalog.ResolveById(_initialModelId);
             _restoreInitialModelOnServerCatalog = !string.Equals(_selectedModel.Id, _initialModelId, StringComparison.OrdinalIgnoreCase);
             _availableQualities = ComputeAvailableQualities();
-            if (_availableQualities.Count > 0 && !_availableQualities.Contains(_selectedQuality))
-                _selectedQuality = _availableQualities[0];
+            RefreshAvailableQualities(); // a start quality the model doesn't offer falls back as on a model change
 
             RenderCommand = new AsyncRelayCommand(OnRenderAsync, CanStartRenderWork);
             AddToQueueCommand = new AsyncRelayCommand(OnAddToQueueAsync, CanStartRenderWork);
