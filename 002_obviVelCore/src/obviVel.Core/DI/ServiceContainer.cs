@@ -5,7 +5,7 @@ namespace obviVel.Core.DI;
 /// <summary>
 /// 얇은 서비스 로케이터.
 /// Rhino 진입점(PlugIn)에서 BuildServiceProvider() 결과를 Initialize로 주입.
-/// 각 Migration 카드가 해당 서비스를 Resolve<T>()로 가져옴.
+/// 호출하는 쪽이 필요한 서비스를 Resolve<T>()로 가져옴.
 /// </summary>
 public sealed class ServiceContainer
 {
