@@ -30,9 +30,9 @@ public sealed class DerivedResultPersister
         Directory.CreateDirectory(folder);
 
         var baseName = Path.GetFileNameWithoutExtension(previous?.RenderPath);
-        var stemStem = baseName ?? request.DefaultStem;
+        var baseStem = baseName ?? request.DefaultStem;
         var timestamp = DateTime.Now;
-        var stem = $"{stemStem}_{request.StemSuffix}_{timestamp:HHmmss}";
+        var stem = $"{baseStem}_{request.StemSuffix}_{timestamp:HHmmss}";
 
         var path = Path.Combine(folder, stem + ".png");
         var pngBase64 = _conform.EnsurePng(request.ImageBase64);

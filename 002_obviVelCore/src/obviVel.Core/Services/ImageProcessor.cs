@@ -11,11 +11,11 @@ public class ImageProcessor : IImageProcessor
     {
         if (!p.HasAnyAdjustment) return;
         
-        float bP = p.Brightness / 100f;
-        float cF = (p.Contrast + 100f) / 100f;
-        float sF = (p.Saturation + 100f) / 100f;
-        float tF = p.Temperature / 100f;
-        float tTF = p.Tint / 100f;
+        float brightnessOffset = p.Brightness / 100f;
+        float contrastFactor = (p.Contrast + 100f) / 100f;
+        float saturationFactor = (p.Saturation + 100f) / 100f;
+        float temperatureShift = p.Temperature / 100f;
+        float tintShift = p.Tint / 100f;
         
         float[]? curveLut = null;
         if (p.CurveEnabled)
@@ -43,7 +43,7 @@ public class ImageProcessor : IImageProcessor
                 float g = pixels[i + 1] / 255f;
                 float r = pixels[i + 2] / 255f;
 
-                r += bP; g += bP; b += bP;
+                r += brightnessOffset; g += brightnessOffset; b += brightnessOffset;
                 if (p.BasicToneShadows != 0f)
                 {
                     float luminance = Math.Clamp(0.299f * r + 0.587f * g + 0.114f * b, 0f, 1f);
@@ -53,12 +53,12 @@ public class ImageProcessor : IImageProcessor
                     g += shadowLift;
                     b += shadowLift;
                 }
-                r += tF * 0.1f; b -= tF * 0.1f;
-                g += tTF * 0.1f; 
+                r += temperatureShift * 0.1f; b -= temperatureShift * 0.1f;
+                g += tintShift * 0.1f; 
 
-                r = ((r - 0.5f) * cF) + 0.5f;
-                g = ((g - 0.5f) * cF) + 0.5f;
-                b = ((b - 0.5f) * cF) + 0.5f;
+                r = ((r - 0.5f) * contrastFactor) + 0.5f;
+                g = ((g - 0.5f) * contrastFactor) + 0.5f;
+                b = ((b - 0.5f) * contrastFactor) + 0.5f;
                 float lum = 0.299f * r + 0.587f * g + 0.114f * b;
 
                 if (curveLut != null)
@@ -82,9 +82,9 @@ public class ImageProcessor : IImageProcessor
                     b = lum + (b - lum) * vAmt;
                 }
 
-                r = lum + (r - lum) * sF;
-                g = lum + (g - lum) * sF;
-                b = lum + (b - lum) * sF;
+                r = lum + (r - lum) * saturationFactor;
+                g = lum + (g - lum) * saturationFactor;
+                b = lum + (b - lum) * saturationFactor;
 
                 if (bloomMask != null)
                 {

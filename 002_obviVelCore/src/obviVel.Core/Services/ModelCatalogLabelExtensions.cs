@@ -13,12 +13,12 @@ public static class ModelCatalogLabelExtensions
         if (string.IsNullOrEmpty(modelId))
             return "";
         decimal? c = GetGenerationCredits(catalog, modelId, quality);
-        if (c is not { } math)
+        if (c is not { } credits)
             return "";
 
-        math += Math.Max(0m, additionalCredits);
-        string unit = math == 1m ? "credit" : "credits";
-        return $" ({FormatCredits(math)} {unit})";
+        credits += Math.Max(0m, additionalCredits);
+        string unit = credits == 1m ? "credit" : "credits";
+        return $" ({FormatCredits(credits)} {unit})";
     }
 
     /// <summary>Generation plus the translation add-on when enabled.</summary>

@@ -323,18 +323,18 @@ public sealed class ModelCatalogService : IModelCatalog
             return null;
         }
         var bySize = new Dictionary<string, IReadOnlyDictionary<AspectRatio, ImageDimensions>>(StringComparer.OrdinalIgnoreCase);
-        foreach (KeyValuePair<string, Dictionary<string, ImageDimensionsDto>> sx in dto.ByImageSize)
+        foreach (KeyValuePair<string, Dictionary<string, ImageDimensionsDto>> sizeEntry in dto.ByImageSize)
         {
             var byAspect = new Dictionary<AspectRatio, ImageDimensions>();
-            foreach (KeyValuePair<string, ImageDimensionsDto> rx in sx.Value)
+            foreach (KeyValuePair<string, ImageDimensionsDto> aspectEntry in sizeEntry.Value)
             {
-                AspectRatio? ar = ParseAspectRatio(rx.Key);
+                AspectRatio? ar = ParseAspectRatio(aspectEntry.Key);
                 if (ar != null)
                 {
-                    byAspect[ar.Value] = new ImageDimensions(rx.Value.Width, rx.Value.Height);
+                    byAspect[ar.Value] = new ImageDimensions(aspectEntry.Value.Width, aspectEntry.Value.Height);
                 }
             }
-            bySize[sx.Key] = byAspect;
+            bySize[sizeEntry.Key] = byAspect;
         }
         return bySize;
     }
