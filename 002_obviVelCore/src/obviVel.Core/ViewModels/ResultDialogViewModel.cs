@@ -868,8 +868,8 @@ namespace obviVel.Core.ViewModels
             try
             {
                 var result = await _api.InpaintAsync(
-                    assets.Value.Item1,
-                    assets.Value.Item2,
+                    assets.Value.imageBase64,
+                    assets.Value.maskBase64,
                     regions,
                     SelectedModel.Id,
                     _catalog.ImageSizeForQuality(SelectedQuality),
