@@ -30,7 +30,7 @@ public class OutputSectionViewModel : ViewModelBase
         get => _saveFolder;
         set
         {
-            if (SetProperty(ref _saveFolder, value, SaveFolderSettingsKey))
+            if (SetProperty(ref _saveFolder, value))
             {
                 _settings.SetString(SaveFolderSettingsKey, value);
                 _settings.Save();
