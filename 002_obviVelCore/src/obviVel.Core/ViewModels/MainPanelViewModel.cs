@@ -634,8 +634,7 @@ namespace obviVel.Core.ViewModels
 
             try
             {
-                var balance = await _api.GetBalanceAsync();
-                CreditBalance = balance;
+                CreditBalance = await _api.GetBalanceAsync();
             }
             catch
             {

@@ -123,8 +123,7 @@ public class SettingsViewModel : ViewModelBase
         }
         try
         {
-            var balance = await _api.GetBalanceAsync(ct).ConfigureAwait(true);
-            CreditBalance = balance;
+            CreditBalance = await _api.GetBalanceAsync(ct).ConfigureAwait(true);
         }
         catch (Exception)
         {
