@@ -52,7 +52,7 @@ public class StylePresetSelectionTests
         Assert.Equal("Oil", vm2.SelectedStyle!.Label);
         Assert.Equal(clay.Id.ToString("D"), settings.Values[StyleKey]);
 
-        vm2.Clear(); // signed out: bundled defaults
+        vm2.RestoreDefaultPresets(); // signed out: bundled defaults
         Assert.Equal(6, vm2.Styles.Count);
     }
 }

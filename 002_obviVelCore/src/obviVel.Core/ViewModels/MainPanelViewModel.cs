@@ -655,7 +655,7 @@ namespace obviVel.Core.ViewModels
             if (!IsLoggedIn)
             {
                 CreditBalance = null;
-                Presets.Clear();
+                Presets.RestoreDefaultPresets();
             }
             else
             {

@@ -157,7 +157,7 @@ public class StylePresetSelectionsViewModel : ViewModelBase
     }
 
     /// <summary>Restores the bundled default presets and reselects the preferred (or first) item of each kind. Saved presets stay untouched.</summary>
-    public void Clear()
+    public void RestoreDefaultPresets()
     {
         ApplyDefaultPresets();
     }
