@@ -36,15 +36,11 @@ public sealed class StylePresetApiClient(IHttpAuthGateway gateway, IUiScheduler 
     public async Task<StylePresetItem> CreateAsync(StylePresetKind kind, string label, string promptText, CancellationToken ct = default)
     {
         return await gateway.SendAuthorizedAsync(
-            () =>
+            () => new HttpRequestMessage(HttpMethod.Post, gateway.AbsoluteUrl("/style-presets"))
             {
-                var request = new HttpRequestMessage(HttpMethod.Post, gateway.AbsoluteUrl("/style-presets"))
-                {
-                    Content = System.Net.Http.Json.JsonContent.Create(
-                        new StylePresetCreateRequestDto { Kind = kind.ToWireValue(), Label = label, PromptText = promptText },
-                        options: gateway.JsonOptions),
-                };
-                return request;
+                Content = System.Net.Http.Json.JsonContent.Create(
+                    new StylePresetCreateRequestDto { Kind = kind.ToWireValue(), Label = label, PromptText = promptText },
+                    options: gateway.JsonOptions),
             },
             async response =>
             {
@@ -67,15 +63,11 @@ public sealed class StylePresetApiClient(IHttpAuthGateway gateway, IUiScheduler 
     public async Task<StylePresetItem> UpdateAsync(System.Guid id, string label, string promptText, CancellationToken ct = default)
     {
         return await gateway.SendAuthorizedAsync(
-            () =>
+            () => new HttpRequestMessage(HttpMethod.Patch, gateway.AbsoluteUrl($"/style-presets/{id}"))
             {
-                var request = new HttpRequestMessage(HttpMethod.Patch, gateway.AbsoluteUrl($"/style-presets/{id}"))
-                {
-                    Content = System.Net.Http.Json.JsonContent.Create(
-                        new StylePresetUpdateRequestDto { Label = label, PromptText = promptText },
-                        options: gateway.JsonOptions),
-                };
-                return request;
+                Content = System.Net.Http.Json.JsonContent.Create(
+                    new StylePresetUpdateRequestDto { Label = label, PromptText = promptText },
+                    options: gateway.JsonOptions),
             },
             async response =>
             {
