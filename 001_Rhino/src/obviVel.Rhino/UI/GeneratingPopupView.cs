@@ -25,9 +25,7 @@ public sealed class GeneratingPopupView : Eto.Forms.Form
         ShowInTaskbar = false;
         ClientSize = new Eto.Drawing.Size(300, 160);
 
-        BackgroundColor = ThemeHelper.IsDarkMode
-            ? new Eto.Drawing.Color(0.15f, 0.15f, 0.15f, 1f)
-            : new Eto.Drawing.Color(0.9607843f, 0.9607843f, 0.9607843f, 1f);
+        BackgroundColor = ThemePalette.PanelBackground(ThemeHelper.IsDarkMode);
 
         // Content panel
         var spinner = new CircularSpinner();

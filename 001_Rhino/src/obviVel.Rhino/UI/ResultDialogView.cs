@@ -74,9 +74,7 @@ namespace obviVel.Rhino.UI
                 _sketchColor = parsedColor;
             }
 
-            BackgroundColor = ThemeHelper.IsDarkMode
-                ? new Eto.Drawing.Color(0.15f, 0.15f, 0.15f, 1.0f)
-                : new Eto.Drawing.Color(245f / 255f, 245f / 255f, 245f / 255f, 1.0f);
+            BackgroundColor = ThemePalette.PanelBackground(ThemeHelper.IsDarkMode);
 
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
             _viewModel.AdjustmentChanged += OnAdjustmentChanged;
@@ -276,9 +274,7 @@ namespace obviVel.Rhino.UI
 
         private Control CreateMainLayout()
         {
-            var bgColor = ThemeHelper.IsDarkMode
-                ? new Eto.Drawing.Color(0.15f, 0.15f, 0.15f, 1.0f)
-                : new Eto.Drawing.Color(245f / 255f, 245f / 255f, 245f / 255f, 1.0f);
+            var bgColor = ThemePalette.PanelBackground(ThemeHelper.IsDarkMode);
 
             var imageLayout = new DynamicLayout
             {

@@ -84,7 +84,7 @@ namespace obviVel.Rhino.UI.Controls
             _toggleEyedropper = toggleEyedropper;
 
             bool darkTheme = ThemeHelper.IsDarkMode;
-            var panelBgColor = darkTheme ? new Color(0.15f, 0.15f, 0.15f, 1.0f) : new Color(245f / 255f, 245f / 255f, 245f / 255f, 1.0f);
+            var panelBgColor = ThemePalette.PanelBackground(darkTheme);
             var btnBrdColor = darkTheme ? new Color(0.3f, 0.3f, 0.3f, 1.0f) : new Color(0.8f, 0.8f, 0.8f, 1.0f);
             var labelTextColor = darkTheme ? new Color(0.9f, 0.9f, 0.9f, 1.0f) : Colors.Black;
 
