@@ -317,10 +317,10 @@ public class RhinoCaptureService : ICaptureService
 
         // The grayscale bitmap accessor is looked up by name, as it differs between versions.
         System.Reflection.MethodInfo grayscaleBitmapMethod = null;
-        var bitmapFactory = zbuffer.GetType();
-        grayscaleBitmapMethod = bitmapFactory.GetMethod("GrayscaleDib")
-            ?? bitmapFactory.GetMethod("GrayscaleBitmap")
-            ?? bitmapFactory.GetMethod("ToBitmap");
+        var zbufferType = zbuffer.GetType();
+        grayscaleBitmapMethod = zbufferType.GetMethod("GrayscaleDib")
+            ?? zbufferType.GetMethod("GrayscaleBitmap")
+            ?? zbufferType.GetMethod("ToBitmap");
         var raw = grayscaleBitmapMethod?.Invoke(zbuffer, null) as Bitmap;
         return ValidateAuxiliaryCapture("Depth", "ZBufferCapture." + (grayscaleBitmapMethod?.Name ?? "MissingBitmapMethod"), raw)
             // Missing or empty bitmap: rasterize from ZValueAt instead.
@@ -509,24 +509,24 @@ public class RhinoCaptureService : ICaptureService
         var idMode = EnsureIdPassMode();
         if (idMode == null) return null;
 
-        var view2 = view.ActiveViewport;
-        var originalMode = view2.DisplayMode;
+        var viewportModel = view.ActiveViewport;
+        var originalMode = viewportModel.DisplayMode;
         try
         {
-            using var _ = new HideViewportDecorationsScope(view2);
+            using var _ = new HideViewportDecorationsScope(viewportModel);
             Bitmap raw;
             if (idMode.DisplayAttributes.RealtimeDisplayId != Guid.Empty)
                 raw = CaptureInDisplayMode(view, captureSize, idMode, AcceptAnyBitmap);
             else
             {
-                view2.DisplayMode = idMode;
+                viewportModel.DisplayMode = idMode;
                 raw = CaptureRedrawnViewportBitmap(view, captureSize);
             }
             return raw;
         }
         finally
         {
-            view2.DisplayMode = originalMode;
+            viewportModel.DisplayMode = originalMode;
             view.Redraw();
         }
     }
