@@ -28,7 +28,7 @@ public class RhinoViewportService : IViewportService
         if (doc is null) return Array.Empty<ViewportDescriptor>();
 
         // Build the list so the live active viewport is always visible.
-        // Active-view name always leads (HITL contract: users pick what they actually
+        // Active-view name always leads (users pick what they actually
         // see), then standard viewports, then any saved named views in table order.
         var list = new List<ViewportDescriptor>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
