@@ -92,7 +92,7 @@ public class CustomProgressBar : Drawable
     private void OnPaint(object? sender, PaintEventArgs e)
     {
         var graphics = e.Graphics;
-        var rect = new RectangleF(PointF.Empty, (SizeF)Size);
+        var rect = new RectangleF(PointF.Empty, Size);
 
         using (var bgPath = GraphicsPathExtensions.GetRoundRect(rect, 4))
         {

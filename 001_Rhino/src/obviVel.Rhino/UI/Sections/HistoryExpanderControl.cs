@@ -92,10 +92,10 @@ internal sealed class HistoryExpanderControl : Panel
             }
         };
 
-        _btnListView.MouseDown += (EventHandler<MouseEventArgs>)StopMouseBubble;
-        _btnListView.MouseUp += (EventHandler<MouseEventArgs>)StopMouseBubble;
-        _btnGridView.MouseDown += (EventHandler<MouseEventArgs>)StopMouseBubble;
-        _btnGridView.MouseUp += (EventHandler<MouseEventArgs>)StopMouseBubble;
+        _btnListView.MouseDown += StopMouseBubble;
+        _btnListView.MouseUp += StopMouseBubble;
+        _btnGridView.MouseDown += StopMouseBubble;
+        _btnGridView.MouseUp += StopMouseBubble;
 
         Content = new Expander
         {

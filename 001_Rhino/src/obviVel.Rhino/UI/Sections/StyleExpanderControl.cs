@@ -258,8 +258,7 @@ internal sealed class StyleExpanderControl : Panel
             {
                 return;
             }
-            var items = source.Select(p => p.Label).ToList();
-            dropDown.DataStore = items;
+            dropDown.DataStore = source.Select(p => p.Label).ToList();
             SyncSelection(dropDown, source, getSelected());
             if (source.Count == 0 && getSelected() is not null)
             {
