@@ -30,7 +30,7 @@ public class EditPromptDialogView : Dialog<bool>
         Padding = new Padding(16);
         MinimumSize = new Size(420, 300);
 
-        var boldFont = ThemeHelper.GetSafeFont(9, FontStyle.None, "Aptos", "Apple SD Gothic Neo", "Malgun Gothic");
+        var labelFont = ThemeHelper.GetSafeFont(9, FontStyle.None, "Aptos", "Apple SD Gothic Neo", "Malgun Gothic");
 
         _nameBox = new TextBox { Text = _viewModel.Name, Height = 24, Enabled = _viewModel.IsNameEditable };
         _nameBox.TextChanged += (_, _) => _viewModel.Name = _nameBox.Text;
@@ -54,9 +54,9 @@ public class EditPromptDialogView : Dialog<bool>
         _closeBtn.Click += (_, _) => Close(false);
 
         var layout = new DynamicLayout { Spacing = new Size(5, 6) };
-        layout.AddRow(new Label { Text = Localization.Get("PromptName"), Font = boldFont });
+        layout.AddRow(new Label { Text = Localization.Get("PromptName"), Font = labelFont });
         layout.AddRow(_nameBox);
-        layout.AddRow(new Label { Text = Localization.Get("Prompt"), Font = boldFont });
+        layout.AddRow(new Label { Text = Localization.Get("Prompt"), Font = labelFont });
         layout.Add(_contentArea, true, true);
 
         var rightButtons = new StackLayout

@@ -32,13 +32,13 @@ internal static class EtoVisualTree
         if (predicate(root)) return true;
         if (root is Expander exp)
             return Any(exp.Content, predicate);
-        if (root is Panel p2)
-            return Any(p2.Content, predicate);
-        if (root is Scrollable sp)
-            return Any(sp.Content, predicate);
-        if (root is Container c2)
+        if (root is Panel panel)
+            return Any(panel.Content, predicate);
+        if (root is Scrollable scrollable)
+            return Any(scrollable.Content, predicate);
+        if (root is Container container)
         {
-            foreach (var child in c2.Controls)
+            foreach (var child in container.Controls)
             {
                 if (Any(child, predicate)) return true;
             }

@@ -243,7 +243,7 @@ namespace obviVel.Rhino.UI
             {
                 ResetBitmapBuffers();
                 await LoadAndDisplayBitmapsAsync();
-                ProcessImageAsync();
+                ProcessImage();
             });
         }
 
@@ -269,7 +269,7 @@ namespace obviVel.Rhino.UI
 
         private void OnAdjustmentChanged(ImageProcessingParams p)
         {
-            ProcessImageAsync();
+            ProcessImage();
         }
 
         private Control CreateMainLayout()
@@ -515,7 +515,7 @@ namespace obviVel.Rhino.UI
                 _imageViewer.SketchColor = colorDialog.Color;
         }
 
-        private void ProcessImageAsync()
+        private void ProcessImage()
         {
             _bitmapPipeline.EnsureBuffersReady(
                 viewModeProvider: () => _currentViewMode,

@@ -212,7 +212,7 @@ namespace obviVel.Rhino.UI
         /// <returns>확장 가능한 섹션 컨트롤.</returns>
         private static Expander BuildExpander(string text, Font font, Control content, Control? headerRight = null)
         {
-            var headerLeft = new StackLayout
+            var header = new StackLayout
             {
                 Orientation = Orientation.Horizontal,
                 Padding = new Padding(2),
@@ -225,12 +225,12 @@ namespace obviVel.Rhino.UI
             if (headerRight is not null)
             {
                 // 제목과 오른쪽 액션 버튼 사이에 여유 공간 배치
-                headerLeft.Items.Add(new StackLayoutItem(null, expand: true));
-                headerLeft.Items.Add(headerRight);
+                header.Items.Add(new StackLayoutItem(null, expand: true));
+                header.Items.Add(headerRight);
             }
             return new Expander
             {
-                Header = headerLeft,
+                Header = header,
                 Expanded = true,
                 Content = new Panel { Padding = new Padding(4, 6, 16, 0), Content = content }
             };
@@ -332,7 +332,7 @@ namespace obviVel.Rhino.UI
                 }
             };
 
-            var promptLabel = new TextBox
+            var promptBox = new TextBox
             {
                 Text = item.PromptText,
                 Height = 22,
@@ -340,12 +340,12 @@ namespace obviVel.Rhino.UI
                 ReadOnly = true,
                 TextColor = Colors.DimGray,
             };
-            promptLabel.MouseDoubleClick += (_, _) => OpenEditDialog(section, item);
+            promptBox.MouseDoubleClick += (_, _) => OpenEditDialog(section, item);
             // The row shows what a rename or the Edit Prompt dialog saved, until a rebuild replaces it.
             PropertyChangedEventHandler showSaved = (_, _) =>
             {
                 labelBox.Text = item.Label;
-                promptLabel.Text = item.PromptText;
+                promptBox.Text = item.PromptText;
             };
             item.PropertyChanged += showSaved;
 
@@ -361,7 +361,7 @@ namespace obviVel.Rhino.UI
             deleteBtn.MouseEnter += (_, _) => deleteBtn.TextColor = DeleteHoverColor;
             deleteBtn.MouseLeave += (_, _) => deleteBtn.TextColor = ThemeHelper.IsDarkMode ? Colors.White : Colors.Black;
 
-            var row = new Panel
+            return new Panel
             {
                 Tag = (Action)(() => item.PropertyChanged -= showSaved),
                 Padding = new Padding(2, 1, 2, 1),
@@ -374,13 +374,11 @@ namespace obviVel.Rhino.UI
                     Items =
                     {
                         new StackLayoutItem(labelBox, expand: false),
-                        new StackLayoutItem(promptLabel, expand: true) { Expand = true },
+                        new StackLayoutItem(promptBox, expand: true) { Expand = true },
                         new StackLayoutItem(deleteBtn, expand: false)
                     }
                 }
             };
-
-            return row;
         }
 
         /// <summary>

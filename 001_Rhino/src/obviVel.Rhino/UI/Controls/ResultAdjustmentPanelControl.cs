@@ -511,7 +511,7 @@ namespace obviVel.Rhino.UI.Controls
                 _swatch = new Drawable { Width = 22, Height = 22 };
                 _swatch.Paint += (s, e) =>
                 {
-                    var color = TryParseHex(_region.ColorHex);
+                    var color = ParseHexOrTransparent(_region.ColorHex);
                     e.Graphics.FillRectangle(color, 0, 0, _swatch.Width, _swatch.Height);
                     e.Graphics.DrawRectangle(new Color(0f, 0f, 0f, 0.25f), 0, 0, _swatch.Width - 1, _swatch.Height - 1);
                 };
@@ -564,7 +564,7 @@ namespace obviVel.Rhino.UI.Controls
             {
             }
 
-            private static Color TryParseHex(string hex)
+            private static Color ParseHexOrTransparent(string hex)
             {
                 if (Color.TryParse(hex, out var c)) return c;
                 return Colors.Transparent;

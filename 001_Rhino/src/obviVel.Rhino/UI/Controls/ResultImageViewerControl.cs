@@ -674,11 +674,11 @@ public sealed class ResultViewModeToolbar : StackLayout
     /// <summary>表示中モードに応じてボタンの選択状態・利用可否を更新します。</summary>
     public void Update(ViewMode currentViewMode, Func<ViewMode, bool> isAvailable)
     {
-        var theme = ThemePalette.Selected(ThemeHelper.IsDarkMode);
+        var selectedColor = ThemePalette.Selected(ThemeHelper.IsDarkMode);
         foreach (var (mode, button) in _buttons)
         {
             button.IsSelected = currentViewMode == mode;
-            button.SelectedColor = theme;
+            button.SelectedColor = selectedColor;
 
             // 利用不可の表示モードは無効化し、理由は ToolTip で伝えます
             bool available = mode == ViewMode.Result || isAvailable(mode);
